@@ -3,7 +3,7 @@ namespace BelvoBex.Licence;
 /// <summary>Où ranger la copie de travail et ses raccourcis. Pas de chemin fixe dans le code :
 /// le bureau vient du système, l’installateur peut choisir son dossier, un test range ce qu’il veut.</summary>
 public sealed record EmplacementsApplication(string Dossier, string MenuDemarrer, string Bureau,
-    string CleDesinstallation = CleWindows, string? Donnees = null)
+    string CleDesinstallation = EmplacementsApplication.CleWindows, string? Donnees = null)
 {
     public const string NomExecutable = "BelvoBex.exe";
     public const string NomRaccourci = "BelvoBex.lnk";

@@ -96,7 +96,7 @@ public static class LancementXPlane
         // dossier. Hors Mac, on prévient que la pluie et les nuages éclairés manqueront.
         ProcessStartInfo startInfo = mac ? new(x) { UseShellExecute = true, } : new(x) { UseShellExecute = false, WorkingDirectory = xplane };
         // On Mac, no warning about a missing launcher, because LanceurIci never finds one there.
-        return new(FaconLancement.Nu, startInfo, fiche switch
+        return new(FaconLancement.XPlaneSeul, startInfo, fiche switch
         {
             EtatFiche.Illisible => illisible,
             EtatFiche.Absente => sansPlugin,

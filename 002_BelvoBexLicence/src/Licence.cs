@@ -19,7 +19,6 @@ public enum EtatFiche { Absente, Lisible, Illisible }
 public enum EtatPoint { Bon, Attention, Info }
 public enum FaconLancement { Steam, Lanceur, XPlaneSeul, Administrateur }
 public enum Langue { Francais, Anglais }
-public enum RaisonEchec { Autre, Droits, DisquePlein, FichierPris }
 
 /// <summary>
 /// Emis and Expire are Unix times in seconds, compared with ToUnixTimeSeconds.

@@ -16,3 +16,19 @@ public sealed record ResultatInstallationPartage(
     ResultatInstallationReglagesAvion Reglages,
     int ReglagesIgnores,
     string CopieAvant);
+
+/// <summary>
+/// Un avion de la bibliothèque : ses placements de feux et ses réglages propres.
+/// </summary>
+public sealed record AvionPlace(string Avion, string Chemin, string? Relatif, int Feux, int Reglages, bool ReglagesAllumes);
+
+/// <summary>
+/// Des placements vérifiés, prêts à écrire : le contenu, le nombre de feux et le dossier du chemin commun.
+/// </summary>
+public sealed record PlacementsVerifies(string Contenu, int Feux, string Dossier);
+
+/// <summary>
+/// Le résultat de la pose de placements : le chemin écrit, les feux posés, les lignes retirées et la copie
+/// faite avant.
+/// </summary>
+public sealed record ResultatInstallationFeux(string Chemin, int Feux, int Retirees, string? CopieAvant);

@@ -1,0 +1,52 @@
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+
+namespace BelvoBex.Tests;
+
+/// <summary>
+/// Ce que les essais partagent : un dossier temporaire par essai, un X-Plane fait à la main, un paquet
+/// du plugin. Le dossier personnel et les données du processus d'essai sont détournés une fois pour
+/// toutes vers un dossier temporaire, pour que rien ne s'écrive hors des essais.
+/// </summary>
+internal static class Essai
+{
+    public static readonly string Maison = Path.Combine(Path.GetTempPath(), "belvobex-essais-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Detourner()
+    {
+        Directory.CreateDirectory(Maison);
+        Environment.SetEnvironmentVariable("HOME", Maison);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Maison, "donnees"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Maison, "config"));
+    }
+
+    /// <summary>Un dossier neuf, propre à un essai.</summary>
+    public static string Dossier()
+    {
+        var d = Path.Combine(Maison, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>Un X-Plane 12 tel que ce système le reconnaît : son exécutable et Resources/plugins.</summary>
+    public static string XPlane(string? parent = null, string nom = "X-Plane 12")
+    {
+        var xplane = Path.Combine(parent ?? Dossier(), nom);
+        Directory.CreateDirectory(Path.Combine(xplane, "Resources", "plugins"));
+        File.WriteAllText(Path.Combine(xplane, BelvoBex.Licence.Plateforme.ExecutableXPlane), "");
+        return xplane;
+    }
+
+    /// <summary>Un paquet du plugin : chaque fichier sous <c>BelvoBex/</c>.</summary>
+    public static MemoryStream Paquet(params (string Chemin, string Contenu)[] fichiers)
+    {
+        var flux = new MemoryStream();
+        using (var zip = new ZipArchive(flux, ZipArchiveMode.Create, leaveOpen: true))
+            foreach (var (chemin, contenu) in fichiers)
+                using (var ecriture = new StreamWriter(zip.CreateEntry("BelvoBex/" + chemin).Open()))
+                    ecriture.Write(contenu);
+        flux.Position = 0;
+        return flux;
+    }
+}
