@@ -79,7 +79,7 @@ public partial class App : Application
         // shown in the page and the application keeps running.
         if (fenetre != null && !rafale.Noter(DateTime.UtcNow))
         {
-            fenetre.SignalerErreur(JournalApplication.Message(e.Exception, fichier, silencieux: false));
+            fenetre.SignalerErreur(JournalApplication.Message(e.Exception, fichier, fatale: false));
             return;
         }
 
@@ -87,7 +87,7 @@ public partial class App : Application
         // raised while it is open then return early instead of stacking more boxes.
         fermetureEnCours = true;
         ArretSurErreur = true;
-        MessageBox.Show(JournalApplication.Message(e.Exception, fichier),
+        MessageBox.Show(JournalApplication.Message(e.Exception, fichier, fatale: true),
             "BelvoBex", MessageBoxButton.OK, MessageBoxImage.Error);
         Shutdown(1);
     }
@@ -109,7 +109,7 @@ public partial class App : Application
 
         // This handler cannot keep the process alive. Showing a box from a non-UI thread may
         // throw, and that is ignored.
-        try { MessageBox.Show(JournalApplication.Message(erreur, fichier), "BelvoBex", MessageBoxButton.OK, MessageBoxImage.Error); }
+        try { MessageBox.Show(JournalApplication.Message(erreur, fichier, fatale: true), "BelvoBex", MessageBoxButton.OK, MessageBoxImage.Error); }
         catch (Exception) { /* l'application s'arrête de toute façon */ }
     }
 
@@ -131,7 +131,7 @@ public partial class App : Application
         // Dispatcher. With no visible window, the error is only logged.
         Dispatcher.InvokeAsync(() =>
             Windows.OfType<MainWindow>().FirstOrDefault(w => w.IsVisible)
-                ?.SignalerErreur(JournalApplication.Message(e.Exception, fichier, silencieux: false)));
+                ?.SignalerErreur(JournalApplication.Message(e.Exception, fichier, fatale: false)));
     }
 
     /// <summary>

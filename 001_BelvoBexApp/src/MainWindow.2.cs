@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         else if (page == "aide")
         {
             NavAide.IsChecked = true;
-            MessageJournal.Text = Licence.Textes.Langue == Licence.Langue.Fr
+            MessageJournal.Text = Licence.Textes.Langue == Licence.Langue.Francais
                 ? "X-Plane s'est fermé tout seul au décollage, sous la pluie, avec le 777."
                 : "X-Plane closed by itself at take-off, in the rain, with the 777.";
             foreach ((string nom, string haut, string bas) in new[]
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                 new("b738.acf", racine + "/Aircraft/Laminar Research/Boeing 737-800/b738.acf", "Aircraft/Laminar Research/Boeing 737-800/b738.acf", 5, 0, false),
                 new("Q4XP.acf", racine + "/Aircraft/FlyJSim Q4XP/Q4XP.acf", "Aircraft/FlyJSim Q4XP/Q4XP.acf", 0, 4, true),
             ];
-            bool fr = Licence.Textes.Langue == Licence.Langue.Fr;
+            bool fr = Licence.Textes.Langue == Licence.Langue.Francais;
             mesPartages =
             [
                 new("a1", "Pilote972", "777-300ER_xp12.acf", "Aircraft/FF 777", fr ? "Phares calés de nuit à Orly" : "Landing lights set at night at Orly",
@@ -193,22 +193,22 @@ public partial class MainWindow : Window
             suivi =
             [
                 new("D:\\X-Plane 12", "0.3.2", EtatSuivi.AJour, null),
-                new("C:\\X-Plane 12 beta", Configuration.Version, EtatSuivi.TropRecent, null),
-                new("E:\\X-Plane 12", "0.4.0", EtatSuivi.Ancien, null),
+                new("C:\\X-Plane 12 beta", Configuration.Version, EtatSuivi.FichierDifferent, null),
+                new("E:\\X-Plane 12", "0.4.0", EtatSuivi.EnRetard, null),
             ];
             AfficherSuivi();
         }
         else if (page == "suivi-different")
         {
             // A single folder, so only the mismatched-version case is on screen.
-            suivi = [new("D:\\X-Plane 12", Configuration.Version, EtatSuivi.TropRecent, null)];
+            suivi = [new("D:\\X-Plane 12", Configuration.Version, EtatSuivi.FichierDifferent, null)];
             AfficherSuivi();
         }
         else if (page == "version")
         {
             // {0} is the offered version and {1} the running one.
             TitreVersion.Text = Licence.Textes.T("BelvoBex {0} est disponible (tu as la {1}).", "0.3.0", Configuration.Version);
-            NouveautesVersion.Text = Licence.Textes.Langue == Licence.Langue.Fr
+            NouveautesVersion.Text = Licence.Textes.Langue == Licence.Langue.Francais
                 ? "Les gouttes sur le pare-brise sont plus fines à l'aube, et les feux de piste s'allument au bon cran par temps de brume."
                 : "Finer windshield drops at dawn, and runway lights at the right step in haze.";
             BandeauVersion.Visibility = Visibility.Visible;

@@ -32,8 +32,8 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Top,
                 Fill = (Brush)FindResource(point.Etat switch
                 {
-                    EtatPoint.Ok => "Vert",
-                    EtatPoint.Ignore => "Orange",
+                    EtatPoint.Bon => "Vert",
+                    EtatPoint.Attention => "Orange",
                     _ => "TexteDoux",
                 }),
             };
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
             ActualiserAchat();
             return;
         }
-        var activee = resultat.Etat == EtatLicence.Ok;
+        var activee = resultat.Etat == EtatLicence.Valide;
         // pcActive is set before ActualiserAchat runs, so that call sees the new state.
         pcActive = activee;
         ActualiserAchat();

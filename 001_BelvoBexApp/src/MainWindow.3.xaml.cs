@@ -375,7 +375,7 @@ public partial class MainWindow : Window
         // install record present, at least one equipped X-Plane, and the simulator not running in
         // the snapshot taken above.
         if (apresMiseAJour && this.XPlane is {} x
-            && Installation.LireFiche(x).Item1 == EtatFiche.DejaLa
+            && Installation.LireFiche(x).Item1 == EtatFiche.Lisible
             && PlusieursXPlane.Equipes(this.TousLesXPlane).Count > 0
             && !PlusieursXPlane.Tourne(x, xPlanesOuverts))
         {
@@ -604,7 +604,7 @@ public partial class MainWindow : Window
         this.ouvertsVus = this.memoire.Courant.ToList();
 
         bool Tourne(string x) => PlusieursXPlane.Tourne(x, ouverts);
-        CauseOuvert Cause(string x) => this.memoire.Cause(x);
+        CauseOuvert Cause(string x) => PlusieursXPlane.Cause(x, ouverts);
 
         try
         {

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         var (etat, manifeste) = XPlane is null
             ? (default(EtatFiche), null)
             : Installation.LireFiche(XPlane);
-        bool abime = etat == EtatFiche.Abimee;
+        bool abime = etat == EtatFiche.Illisible;
 
         // With no folder chosen, the previous text is kept as it is.
         EtatInstallation.Text = XPlane is null
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
                     : Textes.T("BelvoBex {0} est installé (le {1}).",
                         manifeste.Version, manifeste.InstalleLe.ToLocalTime().ToString(Textes.T("dd/MM/yyyy"), CultureInfo.InvariantCulture));
         if (XPlane is not null && manifeste is not null
-            && suivi.Any((SuiviXPlane s) => s.XPlane == XPlane && s.Etat == EtatSuivi.AEcarter))
+            && suivi.Any((SuiviXPlane s) => s.XPlane == XPlane && s.Etat == EtatSuivi.Ecartee))
         {
             EtatInstallation.Text += Textes.T(" La {0} a été écartée pour ce X-Plane : elle ne s'installe pas d'elle-même (« Mettre à jour » pour l'installer).", Configuration.Version);
         }
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
             : Textes.T("Mettre à jour");
         BoutonInstaller.IsEnabled = XPlane is not null && plugin is not null;
         // Enabled for every state but Absent, so a damaged install can still be removed.
-        BoutonDesinstaller.IsEnabled = etat != EtatFiche.Absent;
+        BoutonDesinstaller.IsEnabled = etat != EtatFiche.Absente;
         BoutonLancer.IsEnabled = XPlane is not null;
 
         // Une autre version, que BelvoBex a laissée de côté en arrivant ici.
@@ -395,13 +395,13 @@ public partial class MainWindow : Window
             EtatLicence? licence = manifeste is null
                 ? null
                 : PlusieursXPlane.VerifierIci(xplane, TousLesXPlane, VerifierFichier).Etat;
-            string ligne = etat == EtatFiche.Abimee
+            string ligne = etat == EtatFiche.Illisible
                 ? Textes.T("BelvoBex : installation abîmée (« Réparer »)")
                 : manifeste is null
                     ? Textes.T("BelvoBex pas installé")
                     : Textes.T("BelvoBex {0}", manifeste.Version)
                         + (licence == EtatLicence.Valide ? Textes.T(" — activé")
-                        : licence == EtatLicence.RejeteParServeur ? Textes.T(" — licence refusée par le serveur")
+                        : licence == EtatLicence.Refusee ? Textes.T(" — licence refusée par le serveur")
                         : Textes.T(" — pas activé"));
             if (PlusieursXPlane.Tourne(xplane, vus))
             {
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
             return;
         }
         Afficher(LancementXPlane.Message(lancement), lancement.Avertissement is not null);
-        if (lancement.Facon == FaconLancement.Raccourci)
+        if (lancement.Facon == FaconLancement.Administrateur)
         {
             ProposerCorrection(xplane);
         }
@@ -515,7 +515,7 @@ public partial class MainWindow : Window
         {
             // The launcher's refusal is awaited only for a disabled launch that produced a
             // process.
-            if (processus is not null && lancement.Facon == FaconLancement.Desactive
+            if (processus is not null && lancement.Facon == FaconLancement.Lanceur
                 && await LancementXPlane.RefusDuLanceur(processus, xplane, debut) is { } refus)
             {
                 Afficher(refus, true);

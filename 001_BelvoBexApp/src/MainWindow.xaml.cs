@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         this.portail.SessionRenouvelee += ReconnecterAuCompte;
         Closed += ArreterReception;
         InitializeComponent();
-        SourceInitialized += (_, _) => Win11.Apparaitre(this);
+        SourceInitialized += (_, _) => BarreDeTitre.Appliquer(this);
         foreach (ComboBoxItem element in ChoixLangue.Items)
         {
             if ((string?)element.Tag == App.ChoixLangue)
@@ -180,6 +180,59 @@ public partial class MainWindow : Window
         // Both session end and window close release the key, so it can be called twice.
         Closed += (_, _) => RelacherCleMachine();
         Loaded += async (_, _) => await AssurerCarte();
+        // Ce qui démarre seul, une fois la fenêtre chargée ; une fenêtre rouverte reprend son compte
+        // par ConnecterCompte plutôt que par la session gardée.
+        Loaded += async (_, _) =>
+        {
+            if (compte == null)
+            {
+                await ReprendreSession();
+            }
+            await SuivrePlugin(App.ApresMiseAJour);
+            await ChargerVente();
+            await ChercherVersion();
+        };
+    }
+
+    /// <summary>
+    /// Le compte déjà connecté dans la fenêtre d'avant (changement de langue) : il est montré
+    /// comme le fait ReprendreSession.
+    /// </summary>
+    private Task ConnecterCompte(string compte) => Agir(() => MontrerConnecte(compte));
+
+    /// <summary>
+    /// Le portail a renouvelé la session : le nouveau jeton est gardé pour la prochaine ouverture.
+    /// </summary>
+    private void ReconnecterAuCompte()
+    {
+        if (emailConnecte != null)
+        {
+            GarderSession(emailConnecte);
+        }
+    }
+
+    /// <summary>
+    /// Le ClientPortail survit à cette fenêtre (il passe à la suivante) : elle cesse d'en recevoir
+    /// les événements.
+    /// </summary>
+    private void ArreterReception(object? sender, EventArgs e) => portail.SessionRenouvelee -= ReconnecterAuCompte;
+
+    /// <summary>
+    /// Une fenêtre fermée ne pose plus rien : la veille s'arrête.
+    /// </summary>
+    private void FermerEcochecs(object? sender, EventArgs e) => Veiller(false);
+
+    /// <summary>
+    /// Rend le verrou d'instance, sauf si une autre fenêtre de l'application a pris la suite
+    /// (changement de langue).
+    /// </summary>
+    private void RelacherCleMachine()
+    {
+        if (Application.Current?.MainWindow is MainWindow autre && autre != this)
+        {
+            return;
+        }
+        App.LibererInstance();
     }
 
     /// <summary>
@@ -240,8 +293,7 @@ public partial class MainWindow : Window
                 // because it is now in place.
                 depuis = manquantes[0];
                 string premiere = Installation.DossierPlugin(depuis);
-                await Task.Run(() => FichierSur.Remplacer(
-                    Path.Combine(premiere, CarteLueurVilles.NomDuFichier), contenu));
+                await Task.Run(() => CarteLueurVilles.Installer(premiere, contenu, descripteur));
             }
             string source = Installation.DossierPlugin(depuis);
             // Chez les autres membres : pas de second téléchargement, une simple copie.

@@ -17,7 +17,7 @@ public enum EtatSuivi
 
 public enum EtatFiche { Absente, Lisible, Illisible }
 public enum EtatPoint { Bon, Attention, Info }
-public enum FaconLancement { Steam, Lanceur, XPlaneSeul, Administrateur }
+public enum FaconLancement { Steam, Lanceur, XPlaneSeul, Administrateur, Bloque }
 public enum Langue { Francais, Anglais }
 
 /// <summary>
@@ -40,7 +40,8 @@ public enum EtatLicence
     EmisDansLeFutur,
     Expire,
     /// <summary>Le serveur d'activation a refusé la licence : suspendue, révoquée, ou cette machine désactivée.</summary>
-    Refusee
+    Refusee,
+    Avertissement
 }
 
 /// <summary>

@@ -1,0 +1,1 @@
+Stand-in placeholder of the BelvoBex plugin package (64/win.xpl): the real file is the maker's, not shipped here.
