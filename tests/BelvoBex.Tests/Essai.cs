@@ -38,6 +38,24 @@ internal static class Essai
         return xplane;
     }
 
+    /// <summary>
+    /// Un dossier Steam dont <c>libraryfolders.vdf</c> nomme une seconde bibliothèque, où
+    /// <c>appmanifest_2014780.acf</c> mène à un X-Plane ; celui du dossier d'origine mène à un dossier vide.
+    /// Le <c>localconfig.vdf</c> d'un compte porte déjà une option de l'utilisateur pour X-Plane.
+    /// </summary>
+    public static (string Steam, string XPlane, string Config) Steam()
+    {
+        string steam = Dossier(), bibliotheque = Dossier();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(steam, "steamapps")).FullName, "libraryfolders.vdf"),
+            $"\"libraryfolders\"\n{{\n\t\"0\"\t{{ \"path\" \"{steam}\" }}\n\t\"1\"\t{{ \"path\" \"{bibliotheque}\" }}\n}}\n");
+        foreach (var (dossier, nom) in new[] { (steam, "Parti"), (bibliotheque, "X-Plane 12") })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dossier, "steamapps")).FullName, "appmanifest_2014780.acf"),
+                $"\"AppState\"\n{{\n\t\"appid\"\t\"2014780\"\n\t\"installdir\"\t\"{nom}\"\n}}\n");
+        var config = Path.Combine(Directory.CreateDirectory(Path.Combine(steam, "userdata", "1", "config")).FullName, "localconfig.vdf");
+        File.WriteAllText(config, "\"UserLocalConfigStore\" { \"Software\" { \"Valve\" { \"Steam\" { \"apps\" { \"2014780\" { \"LaunchOptions\" \"-vulkan\" } } } } } }");
+        return (steam, XPlane(Path.Combine(bibliotheque, "steamapps", "common")), config);
+    }
+
     /// <summary>Un paquet du plugin : chaque fichier sous <c>BelvoBex/</c>.</summary>
     public static MemoryStream Paquet(params (string Chemin, string Contenu)[] fichiers)
     {
