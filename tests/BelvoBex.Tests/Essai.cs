@@ -17,8 +17,9 @@ internal static class Essai
     {
         Directory.CreateDirectory(Maison);
         Environment.SetEnvironmentVariable("HOME", Maison);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Maison, "donnees"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Maison, "config"));
+        // Créés d'avance : .NET ne rend un dossier spécial que s'il existe, sinon "" et tout irait au dossier courant.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Maison, "donnees")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Maison, "config")).FullName);
     }
 
     /// <summary>Un dossier neuf, propre à un essai.</summary>
