@@ -125,6 +125,9 @@ public class InstallationTests
         string Lanceur(string x) => Path.Combine(Installation.DossierPlugin(x), "rain_streak_release", "BelvoBexLauncher.exe");
         Steam.Ecrire(steam, Lanceur(deSteam), true, () => false);
 
+        // Aucun X-Plane n'est lancé depuis ces dossiers.
+        using (Plateforme.PourUnEssai(Path.GetDirectoryName(Path.GetDirectoryName(xplane))!))
+            Assert.False(Installation.XPlaneTourne());
         var possibles = Installation.ADesinstaller(Installation.TrouverXPlane(liste, null, Steam.XPlanes(steam)));
         Assert.Equal(new[] { xplane, deSteam }.Order(), possibles.Order());
         Assert.Null(Installation.RefusDesinstallation(possibles, null));

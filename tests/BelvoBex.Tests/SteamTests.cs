@@ -27,6 +27,17 @@ public class SteamTests
     }
 
     [Fact]
+    public void L_option_prend_la_place_de_command_et_s_en_va_sans_rien_laisser()
+    {
+        const string l = "/jeux/XP/BelvoBexLauncher";
+        string[] avant = ["", "-vulkan", "A=1 %command% -x", "  A=1 %COMMAND%  "];
+        string[] avec = [$"\"{l}\" %command%", $"\"{l}\" %command% -vulkan", $"A=1 \"{l}\" %command% -x", $"A=1 \"{l}\" %command%"];
+        Assert.Equal(avec, avant.Select(a => Steam.AvecLanceur(a, l)));
+        Assert.Equal(avec, avec.Select(a => Steam.AvecLanceur(a, l)));
+        Assert.Equal(["", "-vulkan", "A=1 %command% -x", "A=1 %command%"], avec.Select(a => Steam.SansLanceur(a, l)));
+    }
+
+    [Fact]
     public void Ecrire_refuse_tant_que_Steam_tourne_et_ne_cree_rien_pour_retirer()
     {
         var (steam, xplane, config) = Essai.Steam();

@@ -152,4 +152,58 @@ public class SuiviTests
         Assert.False(Directory.Exists(Installation.DossierPlugin(nu)));
         Assert.Empty(PlusieursXPlane.PartagerLicence([sans, avec], (f, c) => f == "licence A"));
     }
+
+    [Fact]
+    public void PartagerLicence_ne_prend_pas_une_licence_refusee_dans_un_autre_XPlane()
+    {
+        string avec = Equipe("1.0.0"), refuse = Equipe("1.0.0"), sans = Equipe("1.0.0");
+        new StockageLicence(Installation.DossierPlugin(avec)).Ecrire("CLE-A", "licence A");
+        var stockage = new StockageLicence(Installation.DossierPlugin(refuse));
+        stockage.Ecrire("CLE-A", "licence B");
+        File.WriteAllText(stockage.CheminRefusee, "licence A");
+        ContenuLicence? Contenu(string f, string c) => new(f, "empreinte", "pc", 1, 2);
+
+        Assert.Empty(PlusieursXPlane.PartagerLicence([avec, refuse, sans], (f, c) => f == "licence A", null, Contenu));
+        // Le refus levé, la licence repart.
+        Assert.Equal(1, PlusieursXPlane.OublierRefus([avec, refuse, sans], "licence A", Contenu));
+        Assert.Equal([refuse, sans], PlusieursXPlane.PartagerLicence([avec, refuse, sans], (f, c) => f == "licence A", null, Contenu));
+    }
+
+    [Fact]
+    public void Un_XPlane_est_tenu_ouvert_par_son_processus_un_chemin_illisible_ou_son_lanceur()
+    {
+        var xplane = Essai.XPlane(nom: "XP12");
+        var dedans = Path.Combine(xplane, "X-Plane-x86_64");
+        var lanceur = EntreesMenuLinux.Lanceur(xplane);
+        var voisin = Path.Combine(Path.GetDirectoryName(xplane)!, "XP12 beta", "X-Plane-x86_64");
+
+        Assert.False(PlusieursXPlane.Tourne(xplane, [voisin]));
+        Assert.Equal(CauseOuvert.Ferme, PlusieursXPlane.Cause(xplane, [voisin]));
+        Assert.True(PlusieursXPlane.Tourne(xplane, [null]));
+        Assert.Equal(CauseOuvert.XPlaneIllisible, PlusieursXPlane.Cause(xplane, [lanceur, null]));
+        Assert.Equal(CauseOuvert.XPlane, PlusieursXPlane.Cause(xplane, [null, dedans]));
+        Assert.Equal(CauseOuvert.LanceurIllisible, PlusieursXPlane.Cause(xplane, [PlusieursXPlane.LanceurIllisible]));
+        // Le lanceur seul a son propre message ; avec X-Plane, c'est celui de l'appelant.
+        Assert.Equal(PlusieursXPlane.TexteLanceurOuvert(xplane), PlusieursXPlane.RefusOuvert(xplane, "ferme", [lanceur, voisin]));
+        Assert.Equal("ferme", PlusieursXPlane.RefusOuvert(xplane, "ferme", [lanceur, dedans]));
+        Assert.Null(PlusieursXPlane.RefusOuvert(xplane, "ferme", []));
+    }
+
+    [Fact]
+    public void MemoireReleves_garde_un_chemin_lu_le_temps_d_une_confirmation_et_un_illisible_plus_longtemps()
+    {
+        var memoire = new MemoireReleves();
+        var xplane = Path.Combine(Essai.XPlane(), "X-Plane-x86_64");
+        var depart = new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
+        ProcessusVu Vu(string? chemin, DateTime? le = null) => new(Plateforme.ProcessusXPlane, 42, le ?? depart, chemin);
+        TimeSpan S(double s) => TimeSpan.FromSeconds(s);
+
+        Assert.Equal([xplane], memoire.Ouverts([Vu(xplane)], S(0)));
+        // Même processus, chemin illisible : la mémoire le donne ; un autre départ, non.
+        Assert.Equal([xplane], memoire.Ouverts([Vu(null)], S(1)));
+        Assert.Equal([null, xplane], memoire.Ouverts([Vu(null, depart.AddHours(1))], S(2)));
+        Assert.Equal([null], memoire.Ouverts([], S(4)));
+        Assert.Equal([null], memoire.Ouverts([], S(17)));
+        Assert.Empty(memoire.Ouverts([], S(17.5)));
+    }
 }
