@@ -108,6 +108,15 @@ public class SuiviTests
     }
 
     [Fact]
+    public void Le_bandeau_du_plugin_ne_se_ferme_que_si_tout_ce_qu_il_dit_est_masquable()
+    {
+        SuiviXPlane E(EtatSuivi e) => new("/xp", "1.0.0", e);
+        Assert.Equal(new BoutonsBandeau(false, true, true), SuiviPlugin.Boutons([E(EtatSuivi.Ecartee), E(EtatSuivi.MiseAJourAuLancement), E(EtatSuivi.AJour)]));
+        Assert.Equal(new BoutonsBandeau(true, false, false), SuiviPlugin.Boutons([E(EtatSuivi.FichierDifferent), E(EtatSuivi.FicheIllisible)]));
+        Assert.Equal(new BoutonsBandeau(false, false, false), SuiviPlugin.Boutons([E(EtatSuivi.EnRetard), E(EtatSuivi.PlusRecente)]));
+    }
+
+    [Fact]
     public void RelancesPose_attend_la_fermeture_tait_le_premier_refus_puis_recule()
     {
         using var _ = JournalPoses.PourUnEssai(Path.Combine(Essai.Dossier(), "poses.log"));
