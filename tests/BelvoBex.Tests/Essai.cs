@@ -17,8 +17,9 @@ internal static class Essai
     {
         Directory.CreateDirectory(Maison);
         Environment.SetEnvironmentVariable("HOME", Maison);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Maison, "donnees"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Maison, "config"));
+        // Créés d'avance : .NET ne rend un dossier spécial que s'il existe, sinon "" et tout irait au dossier courant.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Maison, "donnees")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Maison, "config")).FullName);
     }
 
     /// <summary>Un dossier neuf, propre à un essai.</summary>
@@ -36,6 +37,24 @@ internal static class Essai
         Directory.CreateDirectory(Path.Combine(xplane, "Resources", "plugins"));
         File.WriteAllText(Path.Combine(xplane, BelvoBex.Licence.Plateforme.ExecutableXPlane), "");
         return xplane;
+    }
+
+    /// <summary>
+    /// Un dossier Steam dont <c>libraryfolders.vdf</c> nomme une seconde bibliothèque, où
+    /// <c>appmanifest_2014780.acf</c> mène à un X-Plane ; celui du dossier d'origine mène à un dossier vide.
+    /// Le <c>localconfig.vdf</c> d'un compte porte déjà une option de l'utilisateur pour X-Plane.
+    /// </summary>
+    public static (string Steam, string XPlane, string Config) Steam()
+    {
+        string steam = Dossier(), bibliotheque = Dossier();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(steam, "steamapps")).FullName, "libraryfolders.vdf"),
+            $"\"libraryfolders\"\n{{\n\t\"0\"\t{{ \"path\" \"{steam}\" }}\n\t\"1\"\t{{ \"path\" \"{bibliotheque}\" }}\n}}\n");
+        foreach (var (dossier, nom) in new[] { (steam, "Parti"), (bibliotheque, "X-Plane 12") })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dossier, "steamapps")).FullName, "appmanifest_2014780.acf"),
+                $"\"AppState\"\n{{\n\t\"appid\"\t\"2014780\"\n\t\"installdir\"\t\"{nom}\"\n}}\n");
+        var config = Path.Combine(Directory.CreateDirectory(Path.Combine(steam, "userdata", "1", "config")).FullName, "localconfig.vdf");
+        File.WriteAllText(config, "\"UserLocalConfigStore\" { \"Software\" { \"Valve\" { \"Steam\" { \"apps\" { \"2014780\" { \"LaunchOptions\" \"-vulkan\" } } } } } }");
+        return (steam, XPlane(Path.Combine(bibliotheque, "steamapps", "common")), config);
     }
 
     /// <summary>Un paquet du plugin : chaque fichier sous <c>BelvoBex/</c>.</summary>
