@@ -82,11 +82,13 @@ public class LicenceTests
         // Une heure sans fuseau se lit en UTC.
         var activee = DateTime.SpecifyKind(Licences.Maintenant.UtcDateTime, DateTimeKind.Unspecified);
         var vue = new VueLicence("L1", "WXYZ", "ACTIVE", 1, 3, new VueMachine("m1", "PC", "windows", activee), false);
-        ContenuLicence Contenu(long emis, string empreinte = "ici") => new("L1", empreinte, "PC", emis, T + 86_400);
-        Assert.True(VerificationLicence.EstCePc(vue, [Contenu(T - 600)], "ici"));
-        Assert.False(VerificationLicence.EstCePc(vue, [Contenu(T - 601)], "ici"));
-        Assert.False(VerificationLicence.EstCePc(vue, [Contenu(T, "ailleurs")], "ici"));
-        Assert.False(VerificationLicence.EstCePc(vue with { MachineActive = null }, [Contenu(T)], "ici"));
+        // Les licences lues dans les X-Plane de ce PC, comme les cartes les prennent.
+        List<ContenuLicence> Ici(long emis) =>
+            PlusieursXPlane.LicencesIci([Licences.Depose(Licences.Fichier("L1", emis, T + 86_400)).XPlane], Licences.Verifier);
+        Assert.True(VerificationLicence.EstCePc(vue, Ici(T - 600), Licences.Ici));
+        Assert.False(VerificationLicence.EstCePc(vue, Ici(T - 601), Licences.Ici));
+        Assert.False(VerificationLicence.EstCePc(vue, Ici(T), "autre PC"));
+        Assert.False(VerificationLicence.EstCePc(vue with { MachineActive = null }, Ici(T), Licences.Ici));
     }
 
     [Fact]
