@@ -87,6 +87,7 @@ public class AideTests
         var bilan = BilanXPlane.Lire(xplane, "1.0.0", null)!;
         Assert.Equal([(EtatPoint.Bon, "X-Plane"), (EtatPoint.Bon, "Plugin"), (EtatPoint.Bon, "Chargement")], Points(bilan).Take(3));
         Assert.DoesNotContain(bilan.Points, p => p.Titre == "Licence");
+        File.Delete(Path.Combine(xplane, "Log.txt"));
     }
 
     [Fact]

@@ -79,5 +79,8 @@ public class ApplicationTests
         Assert.Equal([("machine_id", "3d1219c7c4c5404aaa1f6d2a48adfda4"), ("volume_systeme", "1a2b-3c4d")], Lus(" 3D1219C7C4C5404AAA1F6D2A48ADFDA4\n", "1A2B-3C4D"));
         Assert.Empty(Lus(new string('0', 32), "0000-0000"));
         Assert.Empty(Lus("3d1219c7c4c5404aaa1f6d2a48adfd", ""));
+        // La source de la racine : le dernier montage sur « / », ses espaces déséchappés.
+        Assert.Equal("/dev/disk b", Empreinte.SourceDeLaRacine(
+            "22 1 8:2 / / rw shared:1 - ext4 /dev/sda2 rw\n23 22 8:4 / /home rw - ext4 /dev/sda4 rw\n25 22 8:3 / / rw - ext4 /dev/disk\\040b rw\n"));
     }
 }

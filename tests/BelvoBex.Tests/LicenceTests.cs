@@ -152,6 +152,7 @@ public class LicenceTests
         var session = new SessionLocale(fichier);
         session.Enregistrer("pilote@exemple.fr", "jeton\nsur deux lignes");
         Assert.Equal(("pilote@exemple.fr", "jeton\nsur deux lignes"), session.Lire());
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(fichier));
         Assert.Null(new SessionLocale(fichier, () => "autre PC").Lire());
         session.Oublier();
         Assert.Null(session.Lire());
