@@ -79,7 +79,8 @@ public class AideTests
         var (xplane, _) = Lance();
         using (var w = new StreamWriter(Path.Combine(xplane, "Log.txt"), append: true))
         {
-            for (var i = 0; i < 500; i++) w.WriteLine("tête");
+            for (var i = 0; i < 399; i++) w.WriteLine("tête");
+            // Ligne 402 : après les 400 de la tête et celle que la coupe jette.
             w.WriteLine("[BelvoBex][Licence] etat=expire");
             w.Write(new string('x', (int)BilanXPlane.LogOctetsMax));
             w.WriteLine("\nLoaded: BelvoBex (com.velvezo.belvobex).");
