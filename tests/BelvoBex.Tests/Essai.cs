@@ -22,6 +22,14 @@ internal static class Essai
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Maison, "config")).FullName);
     }
 
+    /// <summary>Le dossier qui porte BelvoBex.sln : la racine du dépôt.</summary>
+    public static string Racine()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "BelvoBex.sln"))) d = d.Parent!;
+        return d.FullName;
+    }
+
     /// <summary>Un dossier neuf, propre à un essai.</summary>
     public static string Dossier()
     {

@@ -287,14 +287,7 @@ public class PortailTests(PortailEssai portail) : IClassFixture<PortailEssai>
 
     // --- Mises à jour ---
 
-    static readonly string CleVersions = File.ReadAllText(Path.Combine(Racine(), "001_BelvoBexApp", "cle_versions.pem"));
-
-    static string Racine()
-    {
-        var d = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(d, "BelvoBex.sln"))) d = Path.GetDirectoryName(d)!;
-        return d;
-    }
+    static readonly string CleVersions = File.ReadAllText(Path.Combine(Essai.Racine(), "001_BelvoBexApp", "cle_versions.pem"));
 
     [Fact]
     public async Task La_derniere_version_est_annoncee_signee_et_aucune_sans_version()

@@ -11,16 +11,8 @@ public class CollectionLangue;
 [Collection("Langue")]
 public class TextesTests
 {
-    /// <summary>Le dossier qui porte BelvoBex.sln.</summary>
-    private static string Racine()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "BelvoBex.sln"))) d = d.Parent!;
-        return d.FullName;
-    }
-
     private static IEnumerable<string> Fichiers(string dossier, string motif)
-        => Directory.EnumerateFiles(Path.Combine(Racine(), dossier), motif, SearchOption.AllDirectories)
+        => Directory.EnumerateFiles(Path.Combine(Essai.Racine(), dossier), motif, SearchOption.AllDirectories)
             .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")
                         && !f.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}"));
 
