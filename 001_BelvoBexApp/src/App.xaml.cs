@@ -335,9 +335,9 @@ public partial class App : Application
             // still there if a plugin removal throws.
             foreach (var x in possibles)
                 Installation.Desinstaller(x, Configuration.PaquetPlugin);
-            InstallationApplication.Retirer(EmplacementsApplication.DeWindows(), Environment.ProcessPath);
-
+            // Shown before Retirer, which leaves this process only a few seconds to exit.
             MessageBox.Show(Textes.T("BelvoBex est désinstallé de ce PC."), "BelvoBex", MessageBoxButton.OK, MessageBoxImage.Information);
+            InstallationApplication.Retirer(EmplacementsApplication.DeWindows(), Environment.ProcessPath);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                        or InvalidOperationException or System.ComponentModel.Win32Exception

@@ -453,8 +453,8 @@ public partial class MainWindow : Window
                 && MessageBox.Show(this, Textes.T("Retirer aussi l'application BelvoBex de ce PC (avec ses raccourcis) ?"),
                     "BelvoBex", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                InstallationApplication.Retirer(emplacements, Environment.ProcessPath);
                 MessageBox.Show(this, Textes.T("BelvoBex est désinstallé de ce PC."), "BelvoBex", MessageBoxButton.OK, MessageBoxImage.Information);
+                InstallationApplication.Retirer(emplacements, Environment.ProcessPath);
                 // The flag is set before Shutdown, so it is already true while the window closes.
                 fermetureVoulue = true;
                 Application.Current.Shutdown();

@@ -163,10 +163,11 @@ public partial class MainWindow : Window
         MisesAJour.NettoyerAncien(Environment.ProcessPath, 10);
         Closed += FermerEcochecs;
         Closing += DemanderAvantDeFermer;
-        // The timer is paused while the window is minimized and resumes on any other state.
+        // The timer is paused while the window is minimized and resumes on any other state; a
+        // window minimized to close once an install is done (fermerApresPose) keeps it running.
         StateChanged += (_, _) =>
         {
-            if (WindowState == WindowState.Minimized)
+            if (WindowState == WindowState.Minimized && !fermerApresPose)
             {
                 veille?.Stop();
             }
@@ -189,6 +190,8 @@ public partial class MainWindow : Window
                 await ReprendreSession();
             }
             await SuivrePlugin(App.ApresMiseAJour);
+            // Le passage d'après mise à jour ne se fait qu'une fois par lancement.
+            App.ApresMiseAJour = false;
             await ChargerVente();
             await ChercherVersion();
         };

@@ -256,8 +256,10 @@ abstract class Publication
     public int Telechargements { get; set; }
     public HashSet<string> Signalements { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Une description nulle (un preset remplacé sans texte) garde celle déjà publiée.</summary>
     public void Publier(string? description, int max, string? application) =>
-        (Description, Application, Modifie) = (PresetsReglages.UneLigne(description, max), application ?? "", DateTime.UtcNow);
+        (Description, Application, Modifie) = (description == null ? Description : PresetsReglages.UneLigne(description, max),
+            application ?? "", DateTime.UtcNow);
 }
 
 sealed class PartageFeux : Publication
