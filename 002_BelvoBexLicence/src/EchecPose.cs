@@ -138,9 +138,9 @@ public sealed class RelancesPose
     {
         var aEssayer = new List<string>();
         var attente = SuiviPlugin.PosesEnAttente(etats).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        // The list is copied because Oublier removes entries from relances and fermeLe while the
-        // loop runs.
-        foreach (var nom in relances.Keys.Concat(fermeLe.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
+        // The list is copied because Oublier removes entries from relances, fermeLe and ouvert
+        // while the loop runs.
+        foreach (var nom in relances.Keys.Concat(fermeLe.Keys).Concat(ouvert.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
                      .Where(k => !attente.Contains(k, StringComparer.OrdinalIgnoreCase)).ToList())
             Oublier(nom);
 
@@ -200,7 +200,7 @@ public sealed class RelancesPose
 
     /// Oublie tout ce qui concerne ce fichier.
     private void Oublier(string x)
-    { relances.Remove(x); fermeLe.Remove(x); discrets.Remove(x);
+    { relances.Remove(x); fermeLe.Remove(x); discrets.Remove(x); ouvert.Remove(x);
         // Every reason announced for this file is removed, whatever its case.
         dits.RemoveWhere(d => string.Equals(d.nom, x, StringComparison.OrdinalIgnoreCase)); }
 

@@ -83,14 +83,15 @@ public static class LancementXPlane
             return new(FaconLancement.Administrateur, new(lanceur ?? x) { UseShellExecute = false, WorkingDirectory = xplane }, administrateur, false);
         }
     
-        // The last argument becomes SansLaCouche. A Steam-less install with an absent record still
-        // gets no warning here.
+        // The last argument becomes SansLaCouche. A Steam-less install with an absent record is
+        // warned, as on Steam, and starts without the layer.
         if (lanceur is not null) return new(FaconLancement.Lanceur, new(lanceur) { UseShellExecute = false, WorkingDirectory = xplane }, fiche switch
         {
             EtatFiche.Illisible => illisible,
+            EtatFiche.Absente => sansPlugin,
             _ when applicationElevee => Textes.T("Sur ce PC, tout démarre en administrateur (contrôle de compte d'utilisateur coupé, ou compte « Administrateur » intégré de Windows) : X-Plane aussi, et la pluie (Rain FX) et les nuages éclairés ne s'y chargent pas. Rétablis le contrôle de compte d'utilisateur (menu Démarrer, « Modifier les paramètres de contrôle de compte d'utilisateur », curseur au-dessus de « Ne jamais m'avertir », puis redémarre le PC), ou ouvre une session avec un autre compte que le compte « Administrateur » intégré."),
             _ => null,
-        }, applicationElevee);
+        }, applicationElevee || fiche == EtatFiche.Absente);
     
         // Sans lanceur, X-Plane démarre directement : sur Mac par le système, ailleurs depuis son
         // dossier. Hors Mac, on prévient que la pluie et les nuages éclairés manqueront.

@@ -110,7 +110,7 @@ public sealed record ManifesteVersion
     /// Packages are compared by key and content, so two separately read manifests with the same
     /// platforms are equal.
     /// </summary>
-    public bool Equals(ManifesteVersion? autre) => autre is not null && Version == autre.Version && Canal == autre.Canal && Publie == autre.Publie && NouveautesFr == autre.NouveautesFr && NouveautesEn == autre.NouveautesEn && TaillePlugin == autre.TaillePlugin && Sha256Plugin == autre.Sha256Plugin && TailleApplication == autre.TailleApplication && Sha256Application == autre.Sha256Application && Paquets.Count == autre.Paquets.Count && Paquets.All(p => autre.Paquets.TryGetValue(p.Key, out var a) && a == p.Value);
+    public bool Equals(ManifesteVersion? autre) => autre is not null && Version == autre.Version && Canal == autre.Canal && Publie == autre.Publie && NouveautesFr == autre.NouveautesFr && NouveautesEn == autre.NouveautesEn && TaillePlugin == autre.TaillePlugin && Sha256Plugin == autre.Sha256Plugin && TailleApplication == autre.TailleApplication && Sha256Application == autre.Sha256Application && WinSha256 == autre.WinSha256 && Paquets.Count == autre.Paquets.Count && Paquets.All(p => autre.Paquets.TryGetValue(p.Key, out var a) && a == p.Value);
 
     /// <summary>
     /// Hashes only fields that Equals also compares, so equal manifests always hash alike.
@@ -199,7 +199,9 @@ public sealed record ManifesteVersion
                 if (hex is not null && Hex64.IsMatch(hex)) paquets[role] = new PaquetVersion(taille.GetInt64(), hex);
             }
 
-            m = m with { Paquets = paquets };
+            // The Windows hash is optional; like a platform's, a malformed one is dropped.
+            var win = r.TryGetProperty("win_sha256", out var w) ? w.GetString() : null;
+            m = m with { Paquets = paquets, WinSha256 = win is not null && Hex64.IsMatch(win) ? win : null };
             // The version and both main hashes are checked last, so a bad value gives null rather
             // than an exception.
             return EstNumero(m.Version) && Hex64.IsMatch(m.Sha256Plugin) && Hex64.IsMatch(m.Sha256Application) ? m : null;
@@ -228,6 +230,8 @@ public sealed record ManifesteVersion
     public static ManifesteVersion? Verifier(byte[] manifeste, string? signatureBase64, string clePubliquePem)
     {
         byte[] signature;
+        // No signature at all is as good as a bad one.
+        if (signatureBase64 is null) return null;
         // Trim allows a trailing newline or spaces around the Base64.
         try { signature = Convert.FromBase64String(signatureBase64!.Trim()); }
         catch (FormatException) { return null; }

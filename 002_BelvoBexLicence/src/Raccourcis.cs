@@ -256,8 +256,17 @@ public static class Raccourcis
         bool cassésExterieurs = false;              // un autre lanceur de BelvoBex existe déjà
         foreach (string lnk in Liens(e))
         {
-            dynamic lien = raccourci.CreateShortcut(lnk);
-            string? cible = (string?)lien.TargetPath;
+            dynamic lien;
+            string? cible;
+            try
+            {
+                lien = raccourci.CreateShortcut(lnk);
+                cible = (string?)lien.TargetPath;
+            }
+            catch (Exception)
+            {
+                continue;                                   // fichier verrouillé ou rompu : passons au suivant
+            }
             // Our own named shortcuts are checked first, so they land in cassés even when they
             // already aim at the current launcher; the last branch below counts those.
             if (EstLaNotre(lnk, cible!))
@@ -273,7 +282,14 @@ public static class Raccourcis
                 // Only shortcuts listed in the backup list lose their run-as-administrator flag.
                 if (DeLaFiche(fiche, lnk))           // hors de notre fiche, le licencié a pu le poser à la main
                 {
-                    Administrateur.RetirerDrapeauRunAs(lnk);
+                    try
+                    {
+                        Administrateur.RetirerDrapeauRunAs(lnk);
+                    }
+                    catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+                    {
+                        // raccourci verrouillé ou en lecture seule : on le laisse tel quel
+                    }
                 }
                 rendus++;
             }
@@ -289,7 +305,13 @@ public static class Raccourcis
                     // Backup names follow the list length, e.g. a list of 2 lines gives "003.lnk".
                     // The line is added only after Save succeeds, so a failed attempt reuses the
                     // name and overwrite replaces the partial copy.
-                    string s = Path.Combine(e.Sauvegarde, $"{fiche.Count + 1:000}.lnk");
+                    // A name that a kept line still uses is skipped, so its copy is not overwritten.
+                    int n = fiche.Count + 1;
+                    while (fiche.Any(l => l.EndsWith("|" + Path.Combine(e.Sauvegarde, $"{n:000}.lnk"), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        n++;
+                    }
+                    string s = Path.Combine(e.Sauvegarde, $"{n:000}.lnk");
                     File.Copy(lnk, s, overwrite: true);
                     lien.TargetPath = c;
                     lien.WorkingDirectory = xplane;

@@ -73,6 +73,12 @@ public class MisesAJourTests
             ["GET /api/v1/versions/derniere?canal=essai"] = Annonce("1.3.0", "stable"),
         }).Client();
         Assert.Null(await MisesAJour.Derniere(http, Publique, true));
+
+        var m = new ManifesteVersion("1.3.0", "stable", DateTimeOffset.UnixEpoch, "", "", 1, Sha, Paquet.Length, Sha);
+        Assert.Null(ManifesteVersion.Verifier(m.Ecrire(), null, Publique));
+        var avecWindows = ManifesteVersion.Lire((m with { WinSha256 = Sha }).Ecrire());
+        Assert.Equal(Sha, avecWindows!.WinSha256);
+        Assert.NotEqual(m, avecWindows);
     }
 
     [Fact]
