@@ -197,13 +197,13 @@ public partial class App : Application
         bool embarque;
         using (var paquet = Configuration.PaquetPlugin())
             embarque = paquet is not null;
-        var celuiDOuvertureManuelle = Environment.ProcessPath;
+        var exe = Environment.ProcessPath;
 
         // The plugin is embedded and this file is not the installed executable, so the user opened
         // a new package to install. Bringing the old window forward would hide that nothing was
         // installed.
-        if (embarque && celuiDOuvertureManuelle is not null &&
-            !string.Equals(Path.GetFullPath(celuiDOuvertureManuelle),
+        if (embarque && exe is not null &&
+            !string.Equals(Path.GetFullPath(exe),
                            Path.GetFullPath(EmplacementsApplication.DeWindows().Executable),
                            StringComparison.OrdinalIgnoreCase))
         {

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using BelvoBex.Licence;
 namespace BelvoBex.App;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
 	private void AfficherNouveautes() {
 		ListeNouveautes.Children.Clear();
@@ -21,7 +21,7 @@ public partial class MainWindow : System.Windows.Window
 		EtatNouveautes.Text = nouveautes.Count == 0 ? Textes.T("Aucune version publiée pour l'instant.") : Textes.T("Les versions de BelvoBex, la plus récente d'abord.");
 		foreach (NoteVersion n in nouveautes) {
 			StackPanel carte = new StackPanel();
-			carte.Children.Add((UIElement)(object)new TextBlock {
+			carte.Children.Add(new TextBlock {
 				Text = Textes.T("BelvoBex {0}", n.Version),
 				FontWeight = System.Windows.FontWeights.SemiBold,
 				FontSize = 15
@@ -33,28 +33,27 @@ public partial class MainWindow : System.Windows.Window
 				details.Add(Textes.T("installée dans ce X-Plane"));
 			if (n.Version == Configuration.Version)
 				details.Add(Textes.T("cette application"));
-			carte.Children.Add((UIElement)(object)Doux(String.Join(" — ", details.ToArray()), 2));
+			carte.Children.Add(Doux(String.Join(" — ", details.ToArray()), 2));
 			string texte = n.Notes(Textes.Langue);
-			carte.Children.Add((UIElement)(object)new TextBlock {
+			carte.Children.Add(new TextBlock {
 				Text = texte.Length > 0 ? texte : Textes.T("Pas de notes pour cette version."), TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 10, 0, 0)
 			});
-			ListeNouveautes.Children.Add((UIElement)(object)new Border {
+			ListeNouveautes.Children.Add(new Border {
 				Style = (System.Windows.Style)FindResource("Carte"), Child = carte
 			});
 		}
 	}
 	// La bibliothèque n'existe que pour un compte — sauf l'aperçu, sans compte.
 	private bool CompteOuvert => this.portail.Jeton != null || this.apercuBibliotheque;
-	private async System.Threading.Tasks.Task ChargerBibliotheque() {
+	private async Task ChargerBibliotheque() {
 		// Forget the open aircraft and open report on every load, so a list from the previous
 		// folder or account is never shown.
 		this.avionOuvert = (this.signalementOuvert = null);
 		this.partagesOuverts = new List<VuePartageFeux>();
-		MainWindow mainWindow = this;
-		string dossier2 = this.XPlane;
+		string? xplane = this.XPlane;
 		// Only aircraft with a Relatif path are listed. InstallerPartage applies the same filter
 		// when it refreshes, so keep the two in step.
-		mainWindow.mesAvions = ((dossier2 != null) ? BibliothequeFeux.MesAvions(dossier2).Where((AvionPlace a) => a.Relatif != null).ToList() : new List<AvionPlace>());
+		mesAvions = ((xplane != null) ? BibliothequeFeux.MesAvions(xplane).Where((AvionPlace a) => a.Relatif != null).ToList() : new List<AvionPlace>());
 		// Portal calls need a token. In preview mode CompteOuvert is true, but these lists are not
 		// reloaded here.
 		if (this.XPlane is string dossier && this.portail.Jeton != null) {
@@ -118,10 +117,10 @@ public partial class MainWindow : System.Windows.Window
 			// matched as "Cessna 172". A path with no '/' gives LastIndexOf -1, so the whole
 			// string is kept.
 			HashSet<string> installes = new HashSet<string>(this.avionsInstalles.Select(i => i.Substring(i.LastIndexOf('/') + 1)), StringComparer.OrdinalIgnoreCase);
-			List<VueAvionFeux> findAircraft = this.avionsPartages.Where(v => installes.Contains(v.Avion)).ToList();
-			if (findAircraft.Count == 0)
+			List<VueAvionFeux> trouves = this.avionsPartages.Where(v => installes.Contains(v.Avion)).ToList();
+			if (trouves.Count == 0)
 				this.ListeTrouver.Children.Add(Doux(Textes.T("Aucun partage pour les avions installés dans ce X-Plane pour l'instant."), haut: 10));
-			foreach (VueAvionFeux a in findAircraft)
+			foreach (VueAvionFeux a in trouves)
 				this.ListeTrouver.Children.Add(this.LigneTrouvee(a));
 		}
 	}
@@ -130,8 +129,7 @@ public partial class MainWindow : System.Windows.Window
 		VuePartageFeux partage = this.mesPartages.FirstOrDefault((VuePartageFeux p) => string.Equals(p.Avion, a.Avion, StringComparison.OrdinalIgnoreCase));
 		StackPanel ligne = new StackPanel();
 		ligne.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-		StackPanel stackPanel = ligne;
-		stackPanel.Children.Add(new TextBlock
+		ligne.Children.Add(new TextBlock
 		{
 			Text = a.Avion,
 			FontWeight = FontWeights.SemiBold
@@ -140,7 +138,7 @@ public partial class MainWindow : System.Windows.Window
 		// controls below.
 		string detail = (partage == null) ? Textes.T("pas partagé") : ((!(partage.Etat == "retire")) ? Textes.T("partagé le {0}, téléchargé {1} fois", Date(partage.MisAJourLe), partage.Telechargements) : Textes.T("retiré par la modération"));
 		string manettes = a.ReglagesAllumes ? Textes.T("allumés") : Textes.T("coupés");
-		stackPanel.Children.Add(Doux((a.Reglages == 0) ? Textes.T("{0} feu(x) placé(s) — {1}", a.Feux, detail) : ((a.Feux == 0) ? Textes.T("{0} réglage(s) propre(s) ({1}) — {2}", a.Reglages, manettes, detail) : Textes.T("{0} feu(x) placé(s), {1} réglage(s) propre(s) ({2}) — {3}", a.Feux, a.Reglages, manettes, detail)), haut: 2));
+		ligne.Children.Add(Doux((a.Reglages == 0) ? Textes.T("{0} feu(x) placé(s) — {1}", a.Feux, detail) : ((a.Feux == 0) ? Textes.T("{0} réglage(s) propre(s) ({1}) — {2}", a.Reglages, manettes, detail) : Textes.T("{0} feu(x) placé(s), {1} réglage(s) propre(s) ({2}) — {3}", a.Feux, a.Reglages, manettes, detail)), haut: 2));
 		if (!this.CompteOuvert || partage?.Etat == "retire")
 			return ligne;
 		CheckBox avecReglages = null;
@@ -153,7 +151,7 @@ public partial class MainWindow : System.Windows.Window
 				Margin = new Thickness(0.0, 8.0, 0.0, 0.0),
 				Foreground = (Brush)FindResource("Texte")
 			};
-			ligne.Children.Add((UIElement)avecReglages);
+			ligne.Children.Add(avecReglages);
 			if (partage != null)
 			{
 				// Les réglages déjà partagés se retirent aussi : ce qu'on voit décoché est ce
@@ -168,7 +166,7 @@ public partial class MainWindow : System.Windows.Window
 				{
 					avis.Visibility = Visibility.Visible;
 				};
-				ligne.Children.Add((UIElement)avis);
+				ligne.Children.Add(avis);
 			}
 		}
 		else if (partage != null && partage.Reglages > 0)
@@ -183,19 +181,19 @@ public partial class MainWindow : System.Windows.Window
 			Text = partage?.Description ?? "",
 			MaxLength = 300
 		};
-		ligne.Children.Add((UIElement)description);
+		ligne.Children.Add(description);
 		WrapPanel wrapPanel = new WrapPanel();
 		// When the aircraft has no own settings there is no checkbox, so `avecReglages?.IsChecked
 		// != false` is true. An indeterminate checkbox also counts as checked. Only an explicit
 		// uncheck sends the placements alone.
-		wrapPanel.Children.Add((UIElement)this.Bouton((partage == null) ? Textes.T("Partager") : Textes.T("Mettre à jour le partage"), null, async () => {
+		wrapPanel.Children.Add(this.Bouton((partage == null) ? Textes.T("Partager") : Textes.T("Mettre à jour le partage"), null, async () => {
 			await this.PartagerAvion(a, description.Text, avecReglages?.IsChecked != false);
 		}));
 		if (partage != null)
-			wrapPanel.Children.Add((UIElement)this.Bouton(Textes.T("Retirer le partage"), "Secondaire", async () => {
+			wrapPanel.Children.Add(this.Bouton(Textes.T("Retirer le partage"), "Secondaire", async () => {
 				await this.RetirerMonPartage(partage);
 			}));
-		ligne.Children.Add((UIElement)wrapPanel);
+		ligne.Children.Add(wrapPanel);
 		return ligne;
 	}
 	private UIElement LigneTrouvee(VueAvionFeux v)
@@ -206,7 +204,6 @@ public partial class MainWindow : System.Windows.Window
 		bool ouvert = string.Equals(avionOuvert, v.Avion, StringComparison.OrdinalIgnoreCase);
 		StackPanel ligne = new StackPanel();
 		ligne.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-		StackPanel stackPanel = ligne;
 		DockPanel dockPanel = new DockPanel();
 		Button button = this.Bouton(ouvert ? Textes.T("Replier") : Textes.T("Voir"), "Secondaire", async () => {
 			if (ouvert)
@@ -220,20 +217,20 @@ public partial class MainWindow : System.Windows.Window
 			}
 		});
 		DockPanel.SetDock(button, Dock.Right);
-		dockPanel.Children.Add((UIElement)button);
-		StackPanel stackPanel2 = new StackPanel();
-		stackPanel2.Children.Add(new TextBlock
+		dockPanel.Children.Add(button);
+		StackPanel titre = new StackPanel();
+		titre.Children.Add(new TextBlock
 		{
 			Text = v.Avion,
 			FontWeight = FontWeights.SemiBold
 		});
-		stackPanel2.Children.Add(Doux(Textes.T("{0} partage(s)", v.Partages), haut: 2));
-		dockPanel.Children.Add(stackPanel2);
-		stackPanel.Children.Add(dockPanel);
+		titre.Children.Add(Doux(Textes.T("{0} partage(s)", v.Partages), haut: 2));
+		dockPanel.Children.Add(titre);
+		ligne.Children.Add(dockPanel);
 		if (ouvert)
 			foreach (VuePartageFeux p in this.partagesOuverts)
-				stackPanel.Children.Add(this.LignePartage(p));
-		return stackPanel;
+				ligne.Children.Add(this.LignePartage(p));
+		return ligne;
 	}
 	private UIElement LignePartage(VuePartageFeux p)
 	{
@@ -327,9 +324,8 @@ public partial class MainWindow : System.Windows.Window
 					this.Afficher(Textes.T("Ce pseudo n'est pas valable : 3 à 24 lettres ou chiffres (espaces, « _ », « . » et « - » permis au milieu)."), true);
 				else
 				{
-					string pseudo = await this.portail.ChoisirPseudo(valable);
 					// Keep the name the portal returned rather than the typed text.
-					this.pseudo = pseudo;
+					this.pseudo = await this.portail.ChoisirPseudo(valable);
 					this.Afficher(Textes.T("Pseudo enregistré : {0}.", this.pseudo), false);
 					this.AfficherBibliotheque();
 				}
@@ -341,7 +337,7 @@ public partial class MainWindow : System.Windows.Window
 	/// and AutreMachine are carried over so callers can still branch on them. Exceptions of other
 	/// types pass through unchanged.
 	/// </summary>
-	private static async System.Threading.Tasks.Task SurPartage(System.Func<System.Threading.Tasks.Task> action)
+	private static async Task SurPartage(Func<Task> action)
 	{
 		try
 		{
@@ -355,7 +351,7 @@ public partial class MainWindow : System.Windows.Window
 			};
 		}
 	}
-	private System.Threading.Tasks.Task PartagerAvion(AvionPlace a, string description, bool avecReglages)
+	private Task PartagerAvion(AvionPlace a, string description, bool avecReglages)
 	{
 		return SurPartage(async () =>
 		{
@@ -387,7 +383,7 @@ public partial class MainWindow : System.Windows.Window
 			}
 		});
 	}
-	private async System.Threading.Tasks.Task RetirerMonPartage(VuePartageFeux p)
+	private async Task RetirerMonPartage(VuePartageFeux p)
 	{
 		if (MessageBox.Show(this, Textes.T("Retirer ton partage pour {0} ? Les autres pilotes ne le verront plus ; tes placements restent dans ce X-Plane.", p.Avion), "BelvoBex", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 			return;
@@ -400,25 +396,24 @@ public partial class MainWindow : System.Windows.Window
 			this.partagesOuverts = await this.portail.Partages(this.avionOuvert);
 		this.AfficherBibliotheque();
 	}
-	private async System.Threading.Tasks.Task VoirPartages(string avion)
+	private async Task VoirPartages(string avion)
 	{
 		// State is assigned only after the fetch succeeds, so a failure keeps the previous
 		// expanded aircraft.
-		List<VuePartageFeux> partages = await this.portail.Partages(avion);
-		this.partagesOuverts = partages;
+		this.partagesOuverts = await this.portail.Partages(avion);
 		this.avionOuvert = avion;
 		this.AfficherBibliotheque();
 	}
-	private async System.Threading.Tasks.Task InstallerPartage(VuePartageFeux p)
+	private async Task InstallerPartage(VuePartageFeux p)
 	{
 		if (this.XPlane is not string dossier)
 			return;
 		// A non-null text means installation is refused. It is shown as an error and nothing is
 		// written.
-		string apercu = PlusieursXPlane.RefusOuvert(dossier, BibliothequeFeux.TexteFermerXPlane());
-		if (apercu != null)
+		string refus = PlusieursXPlane.RefusOuvert(dossier, BibliothequeFeux.TexteFermerXPlane());
+		if (refus != null)
 		{
-			this.Afficher(apercu, true);
+			this.Afficher(refus, true);
 		}
 		else
 		{
@@ -438,7 +433,7 @@ public partial class MainWindow : System.Windows.Window
 			this.AfficherBibliotheque();
 		}
 	}
-	private async System.Threading.Tasks.Task ChargerPresets()
+	private async Task ChargerPresets()
 	{
 		// Reset before the token check, so signing out also clears the open report and the closed
 		// state.
@@ -462,7 +457,7 @@ public partial class MainWindow : System.Windows.Window
 	/// <summary>
 	/// Same rewrapping as SurPartage, with messages from PresetsReglages.
 	/// </summary>
-	private static async System.Threading.Tasks.Task SurPreset(System.Func<System.Threading.Tasks.Task> action)
+	private static async Task SurPreset(Func<Task> action)
 	{
 		try
 		{

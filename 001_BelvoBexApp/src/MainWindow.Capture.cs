@@ -26,9 +26,9 @@ public partial class MainWindow : Window
         {
             NavAide.IsChecked = true;
             // With no X-Plane folder known, only the help page is selected and no report is shown.
-            if (XPlane is { } maj)
+            if (XPlane is { } xplane)
             {
-                AfficherBilan(BilanXPlane.Lire(maj, Configuration.Version, true));
+                AfficherBilan(BilanXPlane.Lire(xplane, Configuration.Version, true));
             }
 
             if (page == "verification-vol")
@@ -54,8 +54,8 @@ public partial class MainWindow : Window
                 ("X-Plane_777_decollage.png", "#1B3550", "#6B7F8F"),
             })
             {
-                DrawingVisual svg = new();
-                using (DrawingContext dc = svg.RenderOpen())
+                DrawingVisual dessin = new();
+                using (DrawingContext dc = dessin.RenderOpen())
                 {
                     // Angle 90 makes the gradient vertical, from haut at the top to bas at the
                     // bottom.
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
                 // Same 640 × 360 as the drawing; at 96 dpi one drawing unit is one pixel.
                 RenderTargetBitmap image = new(640, 360, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                image.Render(svg);
+                image.Render(dessin);
                 var encodeur = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 85 };
                 encodeur.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
                 // Disposed at the end of each iteration; ToArray copies the bytes first.
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
             NavBibliotheque.IsChecked = true;
             apercuBibliotheque = true;
             // Without a known X-Plane folder, paths are built on a fixed sample root.
-            string racine = XPlane is { } maj2 ? SauvegardeReglages.Racine(maj2) : "D:/X-Plane 12";
+            string racine = XPlane is { } xplane ? SauvegardeReglages.Racine(xplane) : "D:/X-Plane 12";
             pseudo = "Pilote972";
             mesAvions =
             [

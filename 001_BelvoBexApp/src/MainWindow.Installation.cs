@@ -42,29 +42,29 @@ public partial class MainWindow : Window
             PartagerLicence();
         }
         ActualiserInstallation();
-        List<string> avec = new();
+        List<string> erreurs = new();
         if (partout.Echecs.Count > 0)
         {
-            avec.Add(SuiviPlugin.MessagesEchec(partout.Echecs));
+            erreurs.Add(SuiviPlugin.MessagesEchec(partout.Echecs));
         }
         // Réparer ne touche pas les X-Plane qui tournent : le plugin y reste utilisé jusqu'à leur fermeture.
-        List<string> changes = partout.Ouverts.Where((string x) => !PlusieursXPlane.LanceurSeul(x, vus)).ToList();
+        List<string> aFermer = partout.Ouverts.Where((string x) => !PlusieursXPlane.LanceurSeul(x, vus)).ToList();
         // Open folders where only the launcher runs get their own message instead of the request
         // to close X-Plane.
-        List<string> lanceurs = partout.Ouverts.Except(changes).ToList();
-        if (changes.Count > 0)
+        List<string> lanceurs = partout.Ouverts.Except(aFermer).ToList();
+        if (aFermer.Count > 0)
         {
-            avec.Add(Textes.T("Ferme X-Plane ({0}) avant de réparer : le plugin est utilisé tant qu'il tourne.", string.Join(", ", changes)));
+            erreurs.Add(Textes.T("Ferme X-Plane ({0}) avant de réparer : le plugin est utilisé tant qu'il tourne.", string.Join(", ", aFermer)));
         }
         if (lanceurs.Count > 0)
         {
-            avec.Add(PlusieursXPlane.TexteLanceurOuvert(string.Join(", ", lanceurs)));
+            erreurs.Add(PlusieursXPlane.TexteLanceurOuvert(string.Join(", ", lanceurs)));
         }
         // Any failure or open X-Plane turns the whole report into an error, and the success
         // message is then left out.
-        if (avec.Count > 0)
+        if (erreurs.Count > 0)
         {
-            Afficher(string.Join("\n", avec), true);
+            Afficher(string.Join("\n", erreurs), true);
         }
         else
         {
@@ -139,8 +139,8 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
         // The returned version is the one restored, which is what the message names.
-        string milieu = Installation.RevenirALaVersionPrecedente(XPlane);
-        Afficher(Textes.T("BelvoBex {0} est rétabli.", milieu), false);
+        string revenue = Installation.RevenirALaVersionPrecedente(XPlane);
+        Afficher(Textes.T("BelvoBex {0} est rétabli.", revenue), false);
         ActualiserInstallation();
         return Task.CompletedTask;
     });
@@ -447,12 +447,12 @@ public partial class MainWindow : Window
         ActualiserInstallation();
         // This snapshot is taken after the update, when it is used to split the open folders.
         List<string> vus = PlusieursXPlane.XPlanesOuverts();
-        List<string> changes = partout.Ouverts.Where((string x) => !PlusieursXPlane.LanceurSeul(x, vus)).ToList();
-        List<string> lanceurs = partout.Ouverts.Except(changes).ToList();
-        string message = changes.Count == 0
+        List<string> aFermer = partout.Ouverts.Where((string x) => !PlusieursXPlane.LanceurSeul(x, vus)).ToList();
+        List<string> lanceurs = partout.Ouverts.Except(aFermer).ToList();
+        string message = aFermer.Count == 0
             ? Textes.T("BelvoBex {0} est installé dans {1} X-Plane.", Configuration.Version, partout.MisAJour.Count)
             : Textes.T("BelvoBex {0} est installé dans {1} X-Plane ; ferme {2}, puis recommence.",
-                Configuration.Version, partout.MisAJour.Count, string.Join(", ", changes));
+                Configuration.Version, partout.MisAJour.Count, string.Join(", ", aFermer));
         if (lanceurs.Count > 0)
         {
             message += "\n" + PlusieursXPlane.TexteLanceurOuvert(string.Join(", ", lanceurs));

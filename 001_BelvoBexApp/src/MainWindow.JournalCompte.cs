@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
 using BelvoBex.Licence;
-using Texte = BelvoBex.Licence.Textes;
 using Controles = System.Windows.Controls;
 
 namespace BelvoBex.App;
@@ -60,13 +59,13 @@ public partial class MainWindow : Window
         {
             TexteVol.Text = BilanXPlane.Resume(vol);
             EffetsVol.Text = (vol.Effets.Count > 0
-                ? Texte.T("Effets vus : {0}.", string.Join(", ", vol.Effets))
-                : Texte.T("Aucun effet vu pendant le vol."))
-                + (vol.Meteo.Count > 0 ? " " + Texte.T("Météo vue : {0}.", string.Join(", ", vol.Meteo)) : "");
+                ? Textes.T("Effets vus : {0}.", string.Join(", ", vol.Effets))
+                : Textes.T("Aucun effet vu pendant le vol."))
+                + (vol.Meteo.Count > 0 ? " " + Textes.T("Météo vue : {0}.", string.Join(", ", vol.Meteo)) : "");
         }
         else
         {
-            TexteVol.Text = Texte.T(
+            TexteVol.Text = Textes.T(
                 "Aucun vol mesuré : le plugin n'a pas tourné une minute entière au dernier lancement.");
             EffetsVol.Text = "";
         }
@@ -79,7 +78,7 @@ public partial class MainWindow : Window
     {
         if (XPlane is not { } racine)
         {
-            PiecesJournal.Text = Texte.T("Choisis le dossier de X-Plane (page Installation).");
+            PiecesJournal.Text = Textes.T("Choisis le dossier de X-Plane (page Installation).");
             BoutonJournal.IsEnabled = false;
             return;
         }
@@ -89,7 +88,7 @@ public partial class MainWindow : Window
         // and the click.
         BoutonJournal.IsEnabled = pieces.Count > 0;
         PiecesJournal.Text = pieces.Count == 0
-            ? Texte.T("Aucun journal dans ce dossier de X-Plane : lance X-Plane une fois, puis reviens ici.")
+            ? Textes.T("Aucun journal dans ce dossier de X-Plane : lance X-Plane une fois, puis reviens ici.")
             : string.Join("\n", pieces.Select(p => $"{p.Nom} — {Taille(p.Octets)}"));
     }
 
@@ -99,8 +98,8 @@ public partial class MainWindow : Window
     /// + 1023) / 1024 = 2 Ko, and 0 bytes gives 1 Ko.
     /// </summary>
     private static string Taille(long octets) => octets >= 1_048_576
-        ? Texte.T("{0} Mo", (octets / 1024.0 / 1024.0).ToString("0.0", CultureInfo.CurrentCulture))
-        : Texte.T("{0} Ko", Math.Max(1L, (octets + 1023) / 1024));
+        ? Textes.T("{0} Mo", (octets / 1024.0 / 1024.0).ToString("0.0", CultureInfo.CurrentCulture))
+        : Textes.T("{0} Ko", Math.Max(1L, (octets + 1023) / 1024));
 
     /// <summary>
     /// Les journaux de X-Plane, emballés avec le résumé et les captures jointes, puis envoyés
@@ -110,18 +109,18 @@ public partial class MainWindow : Window
     {
         if (portail.Jeton is null)
         {
-            Afficher(Texte.T("Connecte-toi d'abord (page Licence) : le journal part avec ton compte."), true);
+            Afficher(Textes.T("Connecte-toi d'abord (page Licence) : le journal part avec ton compte."), true);
             return;
         }
         if (XPlane is not { } racine)
         {
-            Afficher(Texte.T("Choisis le dossier de X-Plane (page Installation)."), true);
+            Afficher(Textes.T("Choisis le dossier de X-Plane (page Installation)."), true);
             return;
         }
         var pieces = JournalPc.Pieces(racine);
         if (pieces.Count == 0)
         {
-            Afficher(Texte.T(
+            Afficher(Textes.T(
                 "Aucun journal dans ce dossier de X-Plane : lance X-Plane une fois, puis reviens ici."), true);
             return;
         }
@@ -141,15 +140,15 @@ public partial class MainWindow : Window
             Configuration.Version, Systeme(), Environment.MachineName, racine, version, message,
             DateTimeOffset.UtcNow, jointes, droits);
 
-        var zip = await Task.Run(() => JournalPc.Zip(pieces, resume, 20_971_520, jointes));
-        // Zip receives 20_971_520 (20 MiB), but the finished archive is still refused above
-        // 25_165_824 (24 MiB). Removing captures is the only thing the user can do about that, so
+        var zip = await Task.Run(() => JournalPc.Zip(pieces, resume, JournalPc.LogOctetsMax, jointes));
+        // Zip receives LogOctetsMax (20 MiB), but the finished archive is still refused above
+        // ZipOctetsMax (24 MiB). Removing captures is the only thing the user can do about that, so
         // the message only suggests it when some are attached.
-        if (zip.Length > 25_165_824)
+        if (zip.Length > JournalPc.ZipOctetsMax)
         {
             Afficher(jointes.Count > 0
-                ? Texte.T("Le journal est trop gros pour être envoyé : retire des captures.")
-                : Texte.T("Le journal est trop gros pour être envoyé."), true);
+                ? Textes.T("Le journal est trop gros pour être envoyé : retire des captures.")
+                : Textes.T("Le journal est trop gros pour être envoyé."), true);
             return;
         }
 
@@ -160,7 +159,7 @@ public partial class MainWindow : Window
         MessageJournal.Clear();
         captures.Clear();
         ActualiserCaptures();
-        Afficher(Texte.T("{0} Référence : {1}.", reponse, reference), false);
+        Afficher(Textes.T("{0} Référence : {1}.", reponse, reference), false);
     });
 
     /// <summary>Les captures jointes au journal : à joindre, retirer, et rejeter quand elles ne sont pas des images.</summary>
@@ -168,8 +167,8 @@ public partial class MainWindow : Window
     {
         var choix = new OpenFileDialog
         {
-            Title = Texte.T("Ajouter des captures…"),
-            Filter = Texte.T("Images") + "|" + string.Join(";", CaptureJpeg.Extensions.Select(x => "*" + x)),
+            Title = Textes.T("Ajouter des captures…"),
+            Filter = Textes.T("Images") + "|" + string.Join(";", CaptureJpeg.Extensions.Select(x => "*" + x)),
             Multiselect = true,
         };
         // The dialog starts in the screenshots folder only when it exists.
@@ -211,7 +210,7 @@ public partial class MainWindow : Window
             // The limit of six is checked only for files that are images, and only after the image
             // check. Reaching it stops the loop, so later files are neither checked nor reported
             // as refused.
-            if (captures.Count >= 6)
+            if (captures.Count >= JournalPc.CapturesMax)
             {
                 deTrop = true;
                 break;
@@ -220,7 +219,7 @@ public partial class MainWindow : Window
             {
                 var nom = Path.GetFileName(fichier);
                 // Conversion runs off the UI thread; the name is taken from the original file.
-                var jpeg = await Task.Run(() => CaptureJpeg.Convertir(fichier, 2560));
+                var jpeg = await Task.Run(() => CaptureJpeg.Convertir(fichier, JournalPc.CaptureCoteMax));
                 captures.Add(new CaptureJointe(nom, jpeg));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
@@ -232,9 +231,9 @@ public partial class MainWindow : Window
         ActualiserCaptures();
         // A refused file takes priority over the over-limit notice, so only one message is shown.
         if (refusees.Count > 0)
-            Afficher(Texte.T("Pas une image lisible : {0}.", string.Join(", ", refusees)), true);
+            Afficher(Textes.T("Pas une image lisible : {0}.", string.Join(", ", refusees)), true);
         else if (deTrop)
-            Afficher(Texte.T("{0} captures au plus : les autres ne sont pas jointes.", 6), true);
+            Afficher(Textes.T("{0} captures au plus : les autres ne sont pas jointes.", JournalPc.CapturesMax), true);
     }
 
     /// <summary>Les captures jointes sous forme d'image : la preuve visible, pas un nom de fichier.</summary>
@@ -246,7 +245,7 @@ public partial class MainWindow : Window
             var ligne = new Controles.DockPanel { Margin = new Thickness(0, 6, 0, 0) };
             var retirer = new Controles.Button
             {
-                Style = (Style)FindResource("Lien"), Content = Texte.T("Retirer"),
+                Style = (Style)FindResource("Lien"), Content = Textes.T("Retirer"),
                 Margin = new Thickness(12, 0, 0, 0),
             };
             // Each button removes its own capture, then the whole list is rebuilt.
@@ -271,7 +270,7 @@ public partial class MainWindow : Window
         }
         // This is the same limit of six that JoindreCaptures enforces. Dropped files bypass this
         // button and rely on that check.
-        BoutonCaptures.IsEnabled = captures.Count < 6;
+        BoutonCaptures.IsEnabled = captures.Count < JournalPc.CapturesMax;
     }
 
     private static System.Windows.Media.Imaging.BitmapImage Vignette(byte[] jpeg)
@@ -312,7 +311,7 @@ public partial class MainWindow : Window
         if (resultat is null)
         {
             Voyant.Fill = (Brush)FindResource("Orange");
-            EtatPc.Text = Texte.T("Choisis le dossier de X-Plane (page Installation).");
+            EtatPc.Text = Textes.T("Choisis le dossier de X-Plane (page Installation).");
             DetailPc.Text = "";
             pcActive = false;
             ActualiserAchat();
@@ -325,15 +324,15 @@ public partial class MainWindow : Window
         Voyant.Fill = (Brush)FindResource(activee ? "Vert"
             : resultat.Etat == EtatLicence.Avertissement ? "Orange" : "Rouge");
         EtatPc.Text = activee
-            ? Texte.T("Activé — BelvoBex fonctionne sur ce PC ({0}).", Environment.MachineName)
+            ? Textes.T("Activé — BelvoBex fonctionne sur ce PC ({0}).", Environment.MachineName)
             : VerificationLicence.Message(resultat.Etat);
         // Contenu is assumed present whenever the state is Ok. Expire is in Unix seconds. The date
-        // pattern goes through Texte.T so each language picks its own order, and it is formatted
+        // pattern goes through Textes.T so each language picks its own order, and it is formatted
         // with the invariant culture.
         DetailPc.Text = activee
-            ? Texte.T("Licence vérifiée jusqu'au {0} ; elle se renouvelle seule tant que ce PC se connecte à Internet.",
-                DateTimeOffset.FromUnixTimeSeconds(resultat.Contenu!.Expire).LocalDateTime.ToString(Texte.T("dd/MM/yyyy"), CultureInfo.InvariantCulture))
-            : Texte.T("Empreinte de ce PC : {0}…", empreinte[..12]);
+            ? Textes.T("Licence vérifiée jusqu'au {0} ; elle se renouvelle seule tant que ce PC se connecte à Internet.",
+                DateTimeOffset.FromUnixTimeSeconds(resultat.Contenu!.Expire).LocalDateTime.ToString(Textes.T("dd/MM/yyyy"), CultureInfo.InvariantCulture))
+            : Textes.T("Empreinte de ce PC : {0}…", empreinte[..12]);
     }
 
     // ----- Compte -----
@@ -346,7 +345,7 @@ public partial class MainWindow : Window
         {
             if (EmailSaisi().Length == 0 || MotDePasse.Password.Length == 0)
             {
-                Afficher(Texte.T("Entre ton adresse e-mail et ton mot de passe."), true);
+                Afficher(Textes.T("Entre ton adresse e-mail et ton mot de passe."), true);
                 return;
             }
             try
@@ -433,7 +432,7 @@ public partial class MainWindow : Window
         {
             if (EmailSaisi().Length == 0 || MotDePasse.Password.Length == 0)
             {
-                Afficher(Texte.T("Entre ton adresse e-mail et un mot de passe (10 caractères au moins)."), true);
+                Afficher(Textes.T("Entre ton adresse e-mail et un mot de passe (10 caractères au moins)."), true);
                 return;
             }
             var (message, connecte) = await portail.CreerEtConnecter(EmailSaisi(), MotDePasse.Password);
@@ -449,7 +448,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private static string MessageCompteCree() => Texte.T(
+    private static string MessageCompteCree() => Textes.T(
         "Compte créé : tu es connecté. Ajoute ta clé ; pour activer ce PC, ouvre d'abord le lien "
         + "de l'e-mail de confirmation (inutile de te connecter sur le site).");
 
@@ -470,7 +469,7 @@ public partial class MainWindow : Window
         await Agir(async () =>
         {
             if (EmailSaisi().Length == 0)
-            { Afficher(Texte.T("Entre d'abord ton adresse e-mail."), true); return; }
+            { Afficher(Textes.T("Entre d'abord ton adresse e-mail."), true); return; }
             Afficher(await portail.MotDePasseOublie(EmailSaisi()), false);
         });
     }
@@ -480,7 +479,7 @@ public partial class MainWindow : Window
         await Agir(async () =>
         {
             if (EmailSaisi().Length == 0)
-            { Afficher(Texte.T("Entre d'abord ton adresse e-mail."), true); return; }
+            { Afficher(Textes.T("Entre d'abord ton adresse e-mail."), true); return; }
             Afficher(await portail.RenvoyerConfirmation(EmailSaisi()), false);
         });
     }
@@ -517,7 +516,7 @@ public partial class MainWindow : Window
             var cle = Cles.Normaliser(NouvelleCle.Text);
             if (cle is null)
             {
-                Afficher(Texte.T("Cette clé n'a pas le bon format : VE-XXXXX-XXXXX-XXXXX-XXXXX."), true);
+                Afficher(Textes.T("Cette clé n'a pas le bon format : VE-XXXXX-XXXXX-XXXXX-XXXXX."), true);
                 return;
             }
             var avant = licences.Count;
@@ -593,12 +592,12 @@ public partial class MainWindow : Window
 
         var essai = CanalMisesAJour.EssaiChoisi(dossier!);
         EtatEssai.Text = essai
-            ? Texte.T("Tu es testeur : ce X-Plane reçoit les versions d'essai. Elles arrivent avant "
+            ? Textes.T("Tu es testeur : ce X-Plane reçoit les versions d'essai. Elles arrivent avant "
                 + "tout le monde et peuvent encore avoir des défauts ; le plugin suit ce choix dans X-Plane.")
-            : Texte.T("Tu es testeur : ce X-Plane reçoit les versions stables.");
+            : Textes.T("Tu es testeur : ce X-Plane reçoit les versions stables.");
         BoutonEssai.Content = essai
-            ? Texte.T("Revenir aux versions stables")
-            : Texte.T("Recevoir les versions d'essai");
+            ? Textes.T("Revenir aux versions stables")
+            : Textes.T("Recevoir les versions d'essai");
     }
 
     private async void BasculerEssai(object sender, RoutedEventArgs e)

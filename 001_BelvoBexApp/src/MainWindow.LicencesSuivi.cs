@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         {
             reponse = await this.portail.Activer(l.Id, this.empreinte, this.composants, Environment.MachineName, Systeme(), default);
         }
-        catch (RefusPortail refus) when (refus.Code == "EmailNonConfirme")
+        catch (RefusPortail refus) when (refus.Code == ClientPortail.CodeEmailNonConfirme)
         {
             this.MontrerConfirmation(true);
             this.Afficher(refus.Message, true);
@@ -362,26 +362,26 @@ public partial class MainWindow : Window
         }
 
         // The plugin is installed under the application's own version.
-        var VersionPlugin = Configuration.Version;
+        var versionPlugin = Configuration.Version;
         var repares = new List<string>();
         var xPlanesOuverts = PlusieursXPlane.XPlanesOuverts();
 
         if (apresMiseAJour)
         {
-            SuiviPlugin.LeverEcartApresMiseAJour(this.TousLesXPlane, VersionPlugin);
+            SuiviPlugin.LeverEcartApresMiseAJour(this.TousLesXPlane, versionPlugin);
         }
 
         // After a self-update, the chosen X-Plane is reinstalled straight away. This needs its
         // install record present, at least one equipped X-Plane, and the simulator not running in
         // the snapshot taken above.
         if (apresMiseAJour && this.XPlane is {} x
-            && Installation.LireFiche(x).Item1 == EtatFiche.Lisible
+            && Installation.LireFiche(x).Etat == EtatFiche.Lisible
             && PlusieursXPlane.Equipes(this.TousLesXPlane).Count > 0
             && !PlusieursXPlane.Tourne(x, xPlanesOuverts))
         {
             using (var paquet = PaquetEmbarque())
             {
-                Installation.Installer(paquet, x, VersionPlugin);
+                Installation.Installer(paquet, x, versionPlugin);
             }
 
             // Counted as repaired so the licence is shared again and the success message includes
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
         }
 
         var resultat = SuiviPlugin.Suivre(
-            this.TousLesXPlane, VersionPlugin, PaquetEmbarque,
+            this.TousLesXPlane, versionPlugin, PaquetEmbarque,
             x => PlusieursXPlane.Tourne(x, null),
             Configuration.EmpreintePlugin,
             this.quandMeme);
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         {
             this.Afficher(SuiviPlugin.MessagesEchec(echecs), true);
         }
-        else if (SuiviPlugin.Message(VersionPlugin, repares, this.suivi, apresMiseAJour) is { } message)
+        else if (SuiviPlugin.Message(versionPlugin, repares, this.suivi, apresMiseAJour) is { } message)
         {
             this.Afficher(message, false);
         }
@@ -617,10 +617,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var VersionPlugin = Configuration.Version;
+            var versionPlugin = Configuration.Version;
 
             var resultat = SuiviPlugin.Suivre(
-                aTenter, VersionPlugin, PaquetEmbarque,
+                aTenter, versionPlugin, PaquetEmbarque,
                 x => PlusieursXPlane.Tourne(x, ouverts),
                 Configuration.EmpreintePlugin,
                 this.quandMeme);
@@ -628,8 +628,8 @@ public partial class MainWindow : Window
             var echecs = this.relances.Noter(resultat, DateTime.UtcNow);
 
             // Un nouveau refus pendant l'attente de fermeture : on remontre la fenêtre.
-            var fermerAprès = this.fermerApresPose && !this.questionOuverte && this.relances.NouveauxRefus.Count > 0;
-            if (fermerAprès)
+            var remontrer = this.fermerApresPose && !this.questionOuverte && this.relances.NouveauxRefus.Count > 0;
+            if (remontrer)
             {
                 // Failures for X-Planes already in Refuses are dropped from the message; the
                 // window is shown again instead. Keys are compared without case.
@@ -649,7 +649,7 @@ public partial class MainWindow : Window
             {
                 this.Afficher(SuiviPlugin.MessagesEchec(echecs), true);
             }
-            else if (SuiviPlugin.Message(VersionPlugin, resultat.MisAJour, this.suivi, false) is { } message)
+            else if (SuiviPlugin.Message(versionPlugin, resultat.MisAJour, this.suivi, false) is { } message)
             {
                 this.Afficher(message, false);
             }
@@ -659,7 +659,7 @@ public partial class MainWindow : Window
                 this.AssurerCarte();
             }
 
-            if (fermerAprès)
+            if (remontrer)
             {
                 // Remontrer clears fermerApresPose before the finally block runs, so
                 // FermerSiPoseFaite cannot close the window this user is now asked to look at.

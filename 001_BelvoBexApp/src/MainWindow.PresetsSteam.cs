@@ -68,11 +68,11 @@ public partial class MainWindow : Window
         ligne.Children.Add(new TextBlock { Text = p.Nom, FontWeight = FontWeights.SemiBold });
         ligne.Children.Add(Doux(Reperes(p), 2));
         ligne.Children.Add(Doux(Textes.T("Un mot pour les autres pilotes (facultatif)"), 8));
-        TextBox description = new() { Text = p.Description ?? "", MaxLength = 300 };
+        TextBox description = new() { Text = p.Description ?? "", MaxLength = PresetsReglages.DescriptionMax };
         ligne.Children.Add(description);
         WrapPanel boutons = new();
         boutons.Children.Add(Bouton(Textes.T("Mettre à jour"), null,
-            () => SurPreset(() => EnvoyerPreset(p.Nom, PresetsReglages.UneLigne(description.Text, 300)))));
+            () => SurPreset(() => EnvoyerPreset(p.Nom, PresetsReglages.UneLigne(description.Text, PresetsReglages.DescriptionMax)))));
         boutons.Children.Add(Bouton(Textes.T("Retirer"), "Secondaire", () => SurPreset(() => RetirerPreset(p))));
         ligne.Children.Add(boutons);
         return ligne;
@@ -114,12 +114,12 @@ public partial class MainWindow : Window
         if (!p.Mien && !p.Signale && signalementPresetOuvert == p.Id)
         {
             ligne.Children.Add(Doux(Textes.T("Ce qui ne va pas (des réglages extrêmes, un nom ou une description déplacés…)"), 10));
-            TextBox motif = new() { MaxLength = 300, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, Height = 60 };
+            TextBox motif = new() { MaxLength = PresetsReglages.MotifMax, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, Height = 60 };
             ligne.Children.Add(motif);
             WrapPanel signalement = new();
             signalement.Children.Add(Bouton(Textes.T("Envoyer le signalement"), null, () => SurPreset(async () =>
             {
-                string reponse = await portail.SignalerPreset(p.Id, PresetsReglages.UneLigne(motif.Text, 300), default);
+                string reponse = await portail.SignalerPreset(p.Id, PresetsReglages.UneLigne(motif.Text, PresetsReglages.MotifMax), default);
                 Afficher(reponse, false);
                 // Reloading brings back the reported flag, so the form gives way to the thank-you
                 // line.
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                 ChampNomPreset.Focus();
                 return;
             }
-            string description = PresetsReglages.UneLigne(ChampDescriptionPreset.Text, 300);
+            string description = PresetsReglages.UneLigne(ChampDescriptionPreset.Text, PresetsReglages.DescriptionMax);
             // Names match without regard to case: "Soir" and "soir" are the same preset, which
             // leads to the replace question.
             VuePreset? existant = mesPresets.FirstOrDefault(p => p.Nom.Equals(nom, StringComparison.OrdinalIgnoreCase));

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         // language.
         this.portail = portail ?? new ClientPortail(Configuration.AdressePortail);
         this.portail.ChoisirLangue(Textes.Code(Textes.Langue));
-        this.portail.SessionRenouvelee += ReconnecterAuCompte;
+        this.portail.SessionRenouvelee += GarderSessionRenouvelee;
         Closed += ArreterReception;
         InitializeComponent();
         SourceInitialized += (_, _) => BarreDeTitre.Appliquer(this);
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         ActualiserPc();
         ActualiserInstallation();
         MisesAJour.NettoyerAncien(Environment.ProcessPath, 10);
-        Closed += FermerEcochecs;
+        Closed += ArreterVeille;
         Closing += DemanderAvantDeFermer;
         // The timer is paused while the window is minimized and resumes on any other state; a
         // window minimized to close once an install is done (fermerApresPose) keeps it running.
@@ -177,9 +177,9 @@ public partial class MainWindow : Window
             }
         };
         // Session fermée (arrêt ou redémarrage) : on rend la main.
-        Application.Current.SessionEnding += (_, _) => RelacherCleMachine();
-        // Both session end and window close release the key, so it can be called twice.
-        Closed += (_, _) => RelacherCleMachine();
+        Application.Current.SessionEnding += (_, _) => RendreVerrouInstance();
+        // Both session end and window close release the lock, so it can be called twice.
+        Closed += (_, _) => RendreVerrouInstance();
         Loaded += async (_, _) => await AssurerCarte();
         // Ce qui démarre seul, une fois la fenêtre chargée ; une fenêtre rouverte reprend son compte
         // par ConnecterCompte plutôt que par la session gardée.
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Le portail a renouvelé la session : le nouveau jeton est gardé pour la prochaine ouverture.
     /// </summary>
-    private void ReconnecterAuCompte()
+    private void GarderSessionRenouvelee()
     {
         if (emailConnecte != null)
         {
@@ -218,18 +218,18 @@ public partial class MainWindow : Window
     /// Le ClientPortail survit à cette fenêtre (il passe à la suivante) : elle cesse d'en recevoir
     /// les événements.
     /// </summary>
-    private void ArreterReception(object? sender, EventArgs e) => portail.SessionRenouvelee -= ReconnecterAuCompte;
+    private void ArreterReception(object? sender, EventArgs e) => portail.SessionRenouvelee -= GarderSessionRenouvelee;
 
     /// <summary>
     /// Une fenêtre fermée ne pose plus rien : la veille s'arrête.
     /// </summary>
-    private void FermerEcochecs(object? sender, EventArgs e) => Veiller(false);
+    private void ArreterVeille(object? sender, EventArgs e) => Veiller(false);
 
     /// <summary>
     /// Rend le verrou d'instance, sauf si une autre fenêtre de l'application a pris la suite
     /// (changement de langue).
     /// </summary>
-    private void RelacherCleMachine()
+    private void RendreVerrouInstance()
     {
         if (Application.Current?.MainWindow is MainWindow autre && autre != this)
         {
