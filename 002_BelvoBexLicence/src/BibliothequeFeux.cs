@@ -210,7 +210,7 @@ public static class BibliothequeFeux
         if (Encoding.UTF8.GetByteCount(contenu) > OctetsMax) { raison = "taille"; return null; }
         string? cheminCommun = null;
         // Des lignes pour le même feu valent un seul feu.
-        var avecLigneIdentique = new Dictionary<string, string>(StringComparer.Ordinal);
+        var lignesParFeu = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var brute in contenu.Split('\n', StringSplitOptions.None))
         {
             var ligne = brute.Trim([' ', '\t', '\r']);
@@ -242,19 +242,19 @@ public static class BibliothequeFeux
             // The key is the role, the index and the three millimetre fields as written, so a
             // later line for the same light replaces the earlier one. The fields are rejoined with
             // single spaces, so tabs and repeated spaces do not survive.
-            avecLigneIdentique[$"{champs[0]} {champs[1]} {champs[2]} {champs[3]} {champs[4]}"] = string.Join(' ', champs);
+            lignesParFeu[$"{champs[0]} {champs[1]} {champs[2]} {champs[3]} {champs[4]}"] = string.Join(' ', champs);
             // This is checked after insertion, so only distinct lights count toward FeuxMax: 500
             // pass and the 501st fails.
-            if (avecLigneIdentique.Count > FeuxMax) { raison = "nombre"; return null; }
+            if (lignesParFeu.Count > FeuxMax) { raison = "nombre"; return null; }
         }
         if (cheminCommun == null) { raison = "vide"; return null; }
         var serie = new StringBuilder();
-        foreach (var partagee in avecLigneIdentique.Values)
+        foreach (var partagee in lignesParFeu.Values)
             serie.Append(Citer(cheminCommun)).Append(' ').Append(partagee).Append('\n');
         var barre = cheminCommun.LastIndexOf('/');
         // The third value is the folder part. "Aircraft/A330/A330.acf" gives "Aircraft/A330", and
         // a bare "A330.acf" gives "".
-        return new PlacementsVerifies(serie.ToString(), avecLigneIdentique.Count, barre < 0 ? "" : cheminCommun[..barre]);
+        return new PlacementsVerifies(serie.ToString(), lignesParFeu.Count, barre < 0 ? "" : cheminCommun[..barre]);
     }
 
     /// <summary>La raison d'un refus de Verifier, en mots.</summary>
@@ -296,11 +296,11 @@ public static class BibliothequeFeux
     /// </summary>
     public static string? Choisir(IEnumerable<string> installes, string avion, string dossier)
     {
-        var aRepresenter = dossier.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var segmentsDossier = dossier.Split('/', StringSplitOptions.RemoveEmptyEntries);
         return installes
             .Where(i => NomDe(i).Equals(avion, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(i => FinCommune(
-                i.Split('/', StringSplitOptions.RemoveEmptyEntries)[..^1], aRepresenter))
+                i.Split('/', StringSplitOptions.RemoveEmptyEntries)[..^1], segmentsDossier))
             .ThenBy(i => i, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
     }
@@ -329,8 +329,8 @@ public static class BibliothequeFeux
         // throws before any write on bad content.
         var verifies = Verifier(contenu, avion, out var raison) ??
             throw new InvalidDataException(Textes.T("Ces placements ne sont pas valables ({0}) : rien n'a été installé.", Raison(raison)));
-        var racine = Installation.DossierPlugin(xplane);
-        var fichier = Path.Combine(racine, Fichier);
+        var dossier = Installation.DossierPlugin(xplane);
+        var fichier = Path.Combine(dossier, Fichier);
         var existant = LireTexte(fichier);
         string cible = SauvegardeReglages.Racine(xplane) + "/" + relatifLocal;
         // A missing or empty file starts with the header. CRLF is folded to LF and trailing
@@ -351,12 +351,12 @@ public static class BibliothequeFeux
             lignes.Add(Citer(cible) + ligne[LireChemin(ligne)!.Value.Suite..]);
         string? copie = null;
         // The plugin folder is created so that a first install can write.
-        Directory.CreateDirectory(racine);
+        Directory.CreateDirectory(dossier);
         if (File.Exists(fichier))
         {
             // The folder name is local time to the second. Two installs in the same second share a
             // folder, and the later copy overwrites the earlier one.
-            copie = Path.Combine(racine, "sauvegardes",
+            copie = Path.Combine(dossier, SauvegardeReglages.DossierCopies,
                 PrefixeCopie + maintenantUtc.ToLocalTime().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
             Directory.CreateDirectory(copie);
             File.Copy(fichier, Path.Combine(copie, Fichier), true);
@@ -394,16 +394,16 @@ public static class BibliothequeFeux
         var refus = PlusieursXPlane.RefusOuvert(xplane, TexteFermerXPlane(), ouverts);
         if (refus != null) throw new InvalidOperationException(refus);
         var placements = !string.IsNullOrEmpty(contenu);
-        var regl = !string.IsNullOrEmpty(reglages);
-        if (!placements && !regl)
+        var avecReglages = !string.IsNullOrEmpty(reglages);
+        if (!placements && !avecReglages)
             throw new InvalidDataException(Textes.T("Ce partage est vide : ni placements de feux, ni réglages. Rien n'a été installé."));
         // Placements are checked here, before the settings and before any write. Installer checks
         // them again.
         if (placements && Verifier(contenu, NomDe(relatifLocal), out var raisonFeux) == null)
             throw new InvalidDataException(Textes.T("Ces placements ne sont pas valables ({0}) : rien n'a été installé.", Raison(raisonFeux)));
         ReglagesAvionVerifies? reglagesVerifies = null;
-        var cnaReglages = 0;
-        if (regl)
+        var reglagesIgnores = 0;
+        if (avecReglages)
         {
             reglagesVerifies = ProfilsAvions.Verifier(reglages, out var raisonReglages, out var detailReglages) ??
                 throw new InvalidDataException(Textes.T("Les réglages de cet avion ne sont pas valables ({0}) : rien n'a été installé.",
@@ -414,17 +414,17 @@ public static class BibliothequeFeux
             {
                 if (!placements)
                     throw new InvalidDataException(Textes.T("Ces réglages d'avion ne portent aucun réglage que cette version de BelvoBex connaît : mets l'application à jour. Rien n'a été installé."));
-                cnaReglages = reglagesVerifies.Reglages.Count;
+                reglagesIgnores = reglagesVerifies.Reglages.Count;
                 reglagesVerifies = null;
             }
         }
         // Lights are written before settings.
         var feux = placements ? Installer(xplane, relatifLocal, contenu, maintenantUtc) : null;
-        var regl2 = reglagesVerifies == null ? null
+        var resultatReglages = reglagesVerifies == null ? null
             : ProfilsAvions.Poser(xplane, relatifLocal, reglagesVerifies, maintenantUtc);
         // The ignored count adds both dropped sets. The reported backup is the settings copy when
         // there is one, and the lights copy otherwise.
-        return new ResultatInstallationPartage(feux, regl2, cnaReglages + (regl2?.Ignores ?? 0), regl2?.CopieAvant ?? feux?.CopieAvant);
+        return new ResultatInstallationPartage(feux, resultatReglages, reglagesIgnores + (resultatReglages?.Ignores ?? 0), resultatReglages?.CopieAvant ?? feux?.CopieAvant);
     }
 
     /// <summary>Le texte du refus d'installer quand X-Plane est ouvert.</summary>

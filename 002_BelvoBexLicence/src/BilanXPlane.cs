@@ -31,12 +31,12 @@ public static class BilanXPlane
     {
         // A missing X-Plane log becomes an empty list, which yields the "no launch found" report.
         var logX = LireLignes(Path.Combine(dossierXPlane, "Log.txt"));
-        var logRain = LireLignes(Path.Combine(Installation.DossierPlugin(dossierXPlane), "rain_streak_release", "logs", "BelvoBexRainStreakLayer.log"));
+        var logCouche = LireLignes(Path.Combine(Installation.DossierPlugin(dossierXPlane), "rain_streak_release", "logs", "BelvoBexRainStreakLayer.log"));
         string? versionInstallee = null;
         // An unreadable or malformed manifest counts as not installed.
         try { versionInstallee = Installation.LireManifeste(dossierXPlane)?.Version; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { }
-        return Analyser(new EntreesBilan(logX ?? [], logRain, versionInstallee, versionApplication, carteEnPlace,
+        return Analyser(new EntreesBilan(logX ?? [], logCouche, versionInstallee, versionApplication, carteEnPlace,
                                          Plateforme.Nom, LireLignes(Administrateur.CheminJournalLanceur(dossierXPlane)),
                                          ScenesXpme.Presentes(dossierXPlane)));
     }
@@ -181,7 +181,7 @@ public static class BilanXPlane
                 // La couche n'est pas passée par X-Plane : cause la plus probable
                 // d'abord.
                 var administrateur = log.Any(l => l.StartsWith("[BelvoBex][Droits]", StringComparison.Ordinal)
-                                                  && Champs(l).TryGetValue("administrateur", out var id) && id == "oui");
+                                                  && Champs(l).TryGetValue("administrateur", out var valeur) && valeur == "oui");
                 // Causes are tested in this order: elevated by XPME, elevated, Windows error 740
                 // from the launcher, launcher reached but layer absent, launcher not used.
                 var mesure = administrateur && LanceParXpme(log)

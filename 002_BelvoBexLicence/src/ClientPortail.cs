@@ -153,8 +153,7 @@ public sealed class ClientPortail
     {
         var r = await http.PostAsJsonAsync("api/v1/compte/connexion",
             new { email, password = motDePasse, code }, Json, ct);
-        var corps = await Lire<JetonPortail>(r, ct);
-        Ouvrir(corps);
+        Ouvrir(await Lire<JetonPortail>(r, ct));
     }
 
     /// <summary>
@@ -200,8 +199,8 @@ public sealed class ClientPortail
     {
         try
         {
-            // This goes through SendAsync directly, not Compte, so an expired session is not
-            // renewed here and simply yields null.
+            // This goes through SendAsync directly, not EnvoyerSousSession, so an expired session
+            // is not renewed here and simply yields null.
             using var r = await http.SendAsync(Demande(HttpMethod.Get, "api/v1/vente"), ct);
             // A JSON null body also gives null.
             return r.IsSuccessStatusCode ? await r.Content.ReadFromJsonAsync<VenteEnCours>(Json, ct) : null;
@@ -225,7 +224,7 @@ public sealed class ClientPortail
     /// de renouvellement et la demande est refaite ; si le renouvellement est refusé, le 401 d'origine
     /// est rendu tel quel.
     /// </summary>
-    private async Task<HttpResponseMessage> Compte(Func<HttpRequestMessage> demande, CancellationToken ct)
+    private async Task<HttpResponseMessage> EnvoyerSousSession(Func<HttpRequestMessage> demande, CancellationToken ct)
     {
         // Requests go through a factory so that each send, including the retry, gets its own
         // request and content.
@@ -263,7 +262,7 @@ public sealed class ClientPortail
 
     /// <summary>Les licences du compte (<c>GET /api/v1/licences</c>), sous la session.</summary>
     public async Task<List<VueLicence>> Licences(CancellationToken ct = default)
-        => await Lire<List<VueLicence>>(await Compte(() => Demande(HttpMethod.Get, "api/v1/licences"), ct), ct);
+        => await Lire<List<VueLicence>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, "api/v1/licences"), ct), ct);
 
     /// <summary>
     /// Le jeton d'accès de la session en cours — <c>null</c> hors session.
@@ -272,7 +271,7 @@ public sealed class ClientPortail
 
     /// <summary>Le profil du compte (<c>GET /api/v1/compte/profil</c>).</summary>
     public async Task<ProfilCompte> Profil(CancellationToken ct = default)
-        => await Lire<ProfilCompte>(await Compte(() => Demande(HttpMethod.Get, "api/v1/compte/profil"), ct), ct);
+        => await Lire<ProfilCompte>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, "api/v1/compte/profil"), ct), ct);
 
     /// <summary>
     /// Ajoute une clé à ce compte (<c>POST /api/v1/licences</c>) et renvoie le message du serveur.
@@ -280,7 +279,7 @@ public sealed class ClientPortail
     /// </summary>
     public async Task<string> AjouterCle(string cle, CancellationToken ct = default)
     {
-        var corps = await Lire<Message>(await Compte(() => Demande(HttpMethod.Post, "api/v1/licences", new { key = cle }), ct), ct);
+        var corps = await Lire<Message>(await EnvoyerSousSession(() => Demande(HttpMethod.Post, "api/v1/licences", new { key = cle }), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -294,14 +293,13 @@ public sealed class ClientPortail
         // Escaped so that a "/" or a space in the identifier cannot change the route: "a b/c"
         // becomes "a%20b%2Fc".
         var chemin = $"api/v1/licences/{Uri.EscapeDataString(licenceId)}/activations";
-        var corps = await Lire<ReponseActivation>(await Compte(() => Demande(HttpMethod.Post, chemin, new
+        return await Lire<ReponseActivation>(await EnvoyerSousSession(() => Demande(HttpMethod.Post, chemin, new
         {
             Fingerprint = empreinte,
             Components = composants.Select(c => new { c.Nom, c.Hache }).ToList(),
             ComputerName = nomMachine,
             Os = systeme
         }), ct), ct);
-        return corps;
     }
 
     /// <summary>
@@ -311,7 +309,7 @@ public sealed class ClientPortail
     public async Task<string> Desactiver(string licenceId, string empreinteOuMachine, CancellationToken ct = default)
     {
         var chemin = $"api/v1/licences/{Uri.EscapeDataString(licenceId)}/activations/{Uri.EscapeDataString(empreinteOuMachine)}";
-        var corps = await Lire<Message>(await Compte(() => Demande(HttpMethod.Delete, chemin), ct), ct);
+        var corps = await Lire<Message>(await EnvoyerSousSession(() => Demande(HttpMethod.Delete, chemin), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -322,7 +320,7 @@ public sealed class ClientPortail
     public async Task<string> DemanderReinitialisation(string licenceId, string motif, CancellationToken ct = default)
     {
         var corps = await Lire<Message>(
-            await Compte(() => Demande(HttpMethod.Post, $"api/v1/licences/{Uri.EscapeDataString(licenceId)}/reinitialisation", new { motif }), ct), ct);
+            await EnvoyerSousSession(() => Demande(HttpMethod.Post, $"api/v1/licences/{Uri.EscapeDataString(licenceId)}/reinitialisation", new { motif }), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -336,7 +334,7 @@ public sealed class ClientPortail
     public async Task<(string Texte, string Reference)> EnvoyerJournal(byte[] zip, string message,
         string application, string xplane, string pc, CancellationToken ct = default)
     {
-        var corps = await Lire<ReponseJournal>(await Compte(() =>
+        var corps = await Lire<ReponseJournal>(await EnvoyerSousSession(() =>
         {
             // Built inside the factory so a retry after renewal gets new content. The same zip
             // bytes are sent both times.
@@ -366,7 +364,7 @@ public sealed class ClientPortail
     /// </summary>
     public async Task<string> ChoisirPseudo(string pseudo, CancellationToken ct = default)
     {
-        var corps = await Lire<ReponsePseudo>(await Compte(() => Demande(HttpMethod.Put, "api/v1/feux/pseudo", new { pseudo }), ct), ct);
+        var corps = await Lire<ReponsePseudo>(await EnvoyerSousSession(() => Demande(HttpMethod.Put, "api/v1/feux/pseudo", new { pseudo }), ct), ct);
         // If the server does not echo the pseudo, the requested one is returned.
         return corps.Pseudo ?? pseudo;
     }
@@ -375,17 +373,17 @@ public sealed class ClientPortail
     /// Les avions des feux partagés (<c>GET api/v1/feux/avions</c>).
     /// </summary>
     public async Task<List<VueAvionFeux>> AvionsPartages(CancellationToken ct = default)
-        => await Lire<List<VueAvionFeux>>(await Compte(() => Demande(HttpMethod.Get, "api/v1/feux/avions"), ct), ct);
+        => await Lire<List<VueAvionFeux>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, "api/v1/feux/avions"), ct), ct);
 
     /// <summary>
     /// Les feux partagés de l'avion choisi. Lève <see cref="RefusPortail"/> si le serveur refuse.
     /// </summary>
     public async Task<List<VuePartageFeux>> Partages(string avion, CancellationToken ct = default)
-        => await Lire<List<VuePartageFeux>>(await Compte(() => Demande(HttpMethod.Get, $"api/v1/feux?avion={Uri.EscapeDataString(avion)}"), ct), ct);
+        => await Lire<List<VuePartageFeux>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, $"api/v1/feux?avion={Uri.EscapeDataString(avion)}"), ct), ct);
 
     /// <summary>Les feux publiés par le compte.</summary>
     public async Task<List<VuePartageFeux>> MesPartages(CancellationToken ct = default)
-        => await Lire<List<VuePartageFeux>>(await Compte(() => Demande(HttpMethod.Get, "api/v1/feux/mes"), ct), ct);
+        => await Lire<List<VuePartageFeux>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, "api/v1/feux/mes"), ct), ct);
 
     private sealed record ReponsePartage(
         [property: JsonPropertyName("message")] string? Texte,
@@ -403,7 +401,7 @@ public sealed class ClientPortail
             : new { avion, contenu, description, application, reglages };
         // The body object is built once and serialized again on each send, so a retry posts the
         // same fields.
-        var rep = await Lire<ReponsePartage>(await Compte(() => Demande(HttpMethod.Post, "api/v1/feux", corps), ct), ct);
+        var rep = await Lire<ReponsePartage>(await EnvoyerSousSession(() => Demande(HttpMethod.Post, "api/v1/feux", corps), ct), ct);
         return rep.Texte ?? "";
     }
 
@@ -412,12 +410,12 @@ public sealed class ClientPortail
     /// <see cref="RefusPortail"/> si le serveur refuse.
     /// </summary>
     public async Task<VuePartageFeuxComplet> Telecharger(string id, CancellationToken ct = default)
-        => await Lire<VuePartageFeuxComplet>(await Compte(() => Demande(HttpMethod.Get, $"api/v1/feux/{Uri.EscapeDataString(id)}"), ct), ct);
+        => await Lire<VuePartageFeuxComplet>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, $"api/v1/feux/{Uri.EscapeDataString(id)}"), ct), ct);
 
     /// <summary>Retire un feu du compte.</summary>
     public async Task<string> RetirerPartage(string id, CancellationToken ct = default)
     {
-        var corps = await Lire<Message>(await Compte(() => Demande(HttpMethod.Delete, $"api/v1/feux/{Uri.EscapeDataString(id)}"), ct), ct);
+        var corps = await Lire<Message>(await EnvoyerSousSession(() => Demande(HttpMethod.Delete, $"api/v1/feux/{Uri.EscapeDataString(id)}"), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -425,7 +423,7 @@ public sealed class ClientPortail
     public async Task<string> Signaler(string id, string motif, CancellationToken ct = default)
     {
         var corps = await Lire<Message>(
-            await Compte(() => Demande(HttpMethod.Post, $"api/v1/feux/{Uri.EscapeDataString(id)}/signalement", new { motif }), ct), ct);
+            await EnvoyerSousSession(() => Demande(HttpMethod.Post, $"api/v1/feux/{Uri.EscapeDataString(id)}/signalement", new { motif }), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -434,11 +432,11 @@ public sealed class ClientPortail
     /// Lève <see cref="RefusPortail"/> si le serveur refuse.
     /// </summary>
     public async Task<List<VuePreset>> Presets(string tri = TriPopulaires, CancellationToken ct = default)
-        => await Lire<List<VuePreset>>(await Compte(() => Demande(HttpMethod.Get, $"api/v1/presets?tri={Uri.EscapeDataString(tri)}"), ct), ct);
+        => await Lire<List<VuePreset>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, $"api/v1/presets?tri={Uri.EscapeDataString(tri)}"), ct), ct);
 
     /// <summary>Les presets publiés par le compte.</summary>
     public async Task<List<VuePreset>> MesPresets(CancellationToken ct = default)
-        => await Lire<List<VuePreset>>(await Compte(() => Demande(HttpMethod.Get, "api/v1/presets/mes"), ct), ct);
+        => await Lire<List<VuePreset>>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, "api/v1/presets/mes"), ct), ct);
 
     private sealed record ReponsePreset(
         [property: JsonPropertyName("message")] string? Texte,
@@ -452,7 +450,7 @@ public sealed class ClientPortail
     public async Task<PresetEnvoye> PartagerPreset(string nom, string contenu, string description,
         string application, CancellationToken ct = default)
     {
-        var corps = await Lire<ReponsePreset>(await Compte(() =>
+        var corps = await Lire<ReponsePreset>(await EnvoyerSousSession(() =>
             Demande(HttpMethod.Post, "api/v1/presets", new { nom, contenu, description, application }), ct), ct);
         // Missing text or id become empty strings. A missing "nouveau" reads as false.
         return new PresetEnvoye(corps.Texte ?? "", corps.Id ?? "", corps.Nouveau);
@@ -462,12 +460,12 @@ public sealed class ClientPortail
     /// Le contenu du preset, pour l'importer. Lève <see cref="RefusPortail"/> si le serveur refuse.
     /// </summary>
     public async Task<VuePresetComplet> TelechargerPreset(string id, CancellationToken ct = default)
-        => await Lire<VuePresetComplet>(await Compte(() => Demande(HttpMethod.Get, $"api/v1/presets/{Uri.EscapeDataString(id)}"), ct), ct);
+        => await Lire<VuePresetComplet>(await EnvoyerSousSession(() => Demande(HttpMethod.Get, $"api/v1/presets/{Uri.EscapeDataString(id)}"), ct), ct);
 
     /// <summary>Retire un preset du compte.</summary>
     public async Task<string> RetirerPreset(string id, CancellationToken ct = default)
     {
-        var corps = await Lire<Message>(await Compte(() => Demande(HttpMethod.Delete, $"api/v1/presets/{Uri.EscapeDataString(id)}"), ct), ct);
+        var corps = await Lire<Message>(await EnvoyerSousSession(() => Demande(HttpMethod.Delete, $"api/v1/presets/{Uri.EscapeDataString(id)}"), ct), ct);
         return corps.Texte ?? "";
     }
 
@@ -475,7 +473,7 @@ public sealed class ClientPortail
     public async Task<string> SignalerPreset(string id, string motif, CancellationToken ct = default)
     {
         var corps = await Lire<Message>(
-            await Compte(() => Demande(HttpMethod.Post, $"api/v1/presets/{Uri.EscapeDataString(id)}/signalement", new { motif }), ct), ct);
+            await EnvoyerSousSession(() => Demande(HttpMethod.Post, $"api/v1/presets/{Uri.EscapeDataString(id)}/signalement", new { motif }), ct), ct);
         return corps.Texte ?? "";
     }
 }

@@ -236,9 +236,9 @@ public sealed class RelancesPose
     public TimeSpan Rythme(IEnumerable<SuiviXPlane> suivi)
     {
         var liste = suivi.ToList();
-        bool refuse(string x) => ouvert.TryGetValue(x, out var o) && o;
+        bool estOuvert(string x) => ouvert.TryGetValue(x, out var o) && o;
         if (!liste.Any(e => e.Etat == EtatSuivi.EnRetardOuvert)
-            && !SuiviPlugin.PosesEnAttente(liste).Any(refuse))
+            && !SuiviPlugin.PosesEnAttente(liste).Any(estOuvert))
             return RythmeOrdinaire;
         return RythmeRapproche;
     }

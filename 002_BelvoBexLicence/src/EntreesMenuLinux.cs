@@ -35,23 +35,23 @@ public static class EntreesMenuLinux
     {
         // Quoting comes first: the four characters that stay special inside a double-quoted Exec
         // argument get a backslash.
-        System.Text.StringBuilder trie = new();
-        trie.Append('"');
+        System.Text.StringBuilder texte = new();
+        texte.Append('"');
         foreach (char c in argument)
         {
             switch (c)
             {
                 case '\\' or '"' or '$' or '`':
-                    trie.Append('\\');
+                    texte.Append('\\');
                     break;
             }
-            trie.Append(c);
+            texte.Append(c);
         }
-        trie.Append('"');
+        texte.Append('"');
         // Doubling must come after quoting, because the file's string unescaping strips one
         // backslash level first. For a"b, quoting gives "a\"b" and doubling gives "a\\"b". Percent
         // signs are doubled so they are not read as field codes.
-        return trie.ToString().Replace(@"\", @"\\").Replace("%", "%%");
+        return texte.ToString().Replace(@"\", @"\\").Replace("%", "%%");
     }
 
     /// <summary>
@@ -67,8 +67,8 @@ public static class EntreesMenuLinux
     /// </summary>
     public static string TexteXPlane(string xplane, string? icone)
     {
-        System.Text.StringBuilder trie = new();
-        trie.Append("""
+        System.Text.StringBuilder texte = new();
+        texte.Append("""
             [Desktop Entry]
             Type=Application
             Version=1.0
@@ -77,15 +77,15 @@ public static class EntreesMenuLinux
             Comment[en]=X-Plane 12 with BelvoBex: Rain FX and lit clouds
 
             """);
-        trie.Append(CultureInfo.InvariantCulture, $"Exec={ArgumentExec(Lanceur(xplane))}\n");
+        texte.Append(CultureInfo.InvariantCulture, $"Exec={ArgumentExec(Lanceur(xplane))}\n");
         // The full path is the same one that NomXPlane hashes, so the entry's name and its stored
         // path agree.
-        trie.Append(CultureInfo.InvariantCulture, $"Path={Valeur(System.IO.Path.GetFullPath(xplane))}\n");
-        trie.Append(CultureInfo.InvariantCulture, $"Icon={Valeur(icone ?? "applications-games")}\n");
-        trie.Append("Terminal=false\nCategories=Game;Simulation;\n");
+        texte.Append(CultureInfo.InvariantCulture, $"Path={Valeur(System.IO.Path.GetFullPath(xplane))}\n");
+        texte.Append(CultureInfo.InvariantCulture, $"Icon={Valeur(icone ?? "applications-games")}\n");
+        texte.Append("Terminal=false\nCategories=Game;Simulation;\n");
         // XPlaneDe reads this value back and undoes only the backslash doubling done by Valeur.
-        trie.Append("X-BelvoBex-XPlane=").Append(Valeur(System.IO.Path.GetFullPath(xplane))).Append('\n');
-        return trie.ToString();
+        texte.Append("X-BelvoBex-XPlane=").Append(Valeur(System.IO.Path.GetFullPath(xplane))).Append('\n');
+        return texte.ToString();
     }
 
     /// <summary>
@@ -94,8 +94,8 @@ public static class EntreesMenuLinux
     /// </summary>
     public static string TexteApplication(string executable, string? icone)
     {
-        System.Text.StringBuilder trie = new();
-        trie.Append("""
+        System.Text.StringBuilder texte = new();
+        texte.Append("""
             [Desktop Entry]
             Type=Application
             Version=1.0
@@ -104,10 +104,10 @@ public static class EntreesMenuLinux
             Comment[en]=BelvoBex for X-Plane 12: license, installation and updates
 
             """);
-        trie.Append(CultureInfo.InvariantCulture, $"Exec={ArgumentExec(executable)}\n");
-        trie.Append(CultureInfo.InvariantCulture, $"Icon={Valeur(icone ?? "applications-games")}\n");
-        trie.Append("Terminal=false\nCategories=Game;Utility;\n");
-        return trie.ToString();
+        texte.Append(CultureInfo.InvariantCulture, $"Exec={ArgumentExec(executable)}\n");
+        texte.Append(CultureInfo.InvariantCulture, $"Icon={Valeur(icone ?? "applications-games")}\n");
+        texte.Append("Terminal=false\nCategories=Game;Utility;\n");
+        return texte.ToString();
     }
 
     /// <summary>

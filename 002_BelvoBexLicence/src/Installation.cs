@@ -26,9 +26,9 @@ public static class Installation {
     internal static void AbandonnerPreparation(string dossierPlugin) {
         var dll = Path.Combine(dossierPlugin, "64", Plateforme.FichierPlugin);
         // The set-aside DLL replaces whatever DLL is there now.
-        if (File.Exists(dll + ".ancien")) File.Move(dll + ".ancien", dll, true);
+        if (File.Exists(dll + SuiviPlugin.SuffixeAncien)) File.Move(dll + SuiviPlugin.SuffixeAncien, dll, true);
         var mise = Path.Combine(dossierPlugin, DossierMiseAJour);
-        var pret = Path.Combine(mise, "prete.txt");
+        var pret = Path.Combine(mise, SuiviPlugin.FichierPrete);
         if (File.Exists(pret)) {
             var version = File.ReadAllText(pret).Trim();
             // The folder is deleted only when the text read passes ManifesteVersion.EstNumero, so
@@ -230,10 +230,10 @@ public static class Installation {
                     if (FichiersUtilisateur.Contains(rel, StringComparer.OrdinalIgnoreCase)) continue;
                     var f = Path.Combine(dest, rel);
                     // Seul un fichier encore présent compte comme changé.
-                    var pose = File.Exists(f);
+                    var present = File.Exists(f);
                     Garder(rel, f, true);
                     if (File.Exists(f)) File.Delete(f);
-                    if (pose) avancement.Changes++;
+                    if (present) avancement.Changes++;
                 }
             var precedente = Path.Combine(dest, DossierPrecedente);
             if (garder) {
@@ -462,9 +462,9 @@ public static class Installation {
         catch (JsonException) { repose = null; }
         if (repose is null || repose.Version is not { Length: > 0 } || repose.Fichiers is null)
             throw new InvalidDataException(Textes.T("Aucune version précédente à rétablir."));
-        var versionActuelle = LireManifeste(xplane);
-        if (versionActuelle is not null)
-            foreach (var rel in versionActuelle.Fichiers.Except(repose.Fichiers, StringComparer.OrdinalIgnoreCase)) {
+        var manifesteActuel = LireManifeste(xplane);
+        if (manifesteActuel is not null)
+            foreach (var rel in manifesteActuel.Fichiers.Except(repose.Fichiers, StringComparer.OrdinalIgnoreCase)) {
                 if (FichiersUtilisateur.Contains(rel, StringComparer.OrdinalIgnoreCase)) continue;
                 if (File.Exists(Path.Combine(dest, rel))) File.Delete(Path.Combine(dest, rel));
             }
@@ -480,10 +480,10 @@ public static class Installation {
         // The backup goes once restored, so only one step back is possible.
         Directory.Delete(precedente, true);
         // La version d'où l'on revient est notée comme ignorée, pour ne pas être réinstallée d'elle-même.
-        if (versionActuelle is not null) {
+        if (manifesteActuel is not null) {
             Directory.CreateDirectory(Path.Combine(dest, DossierMiseAJour));
             // Overwrites any version already recorded there.
-            File.WriteAllText(Path.Combine(dest, DossierMiseAJour, "ignoree.txt"), versionActuelle.Version);
+            File.WriteAllText(Path.Combine(dest, DossierMiseAJour, SuiviPlugin.FichierIgnoree), manifesteActuel.Version);
         }
         return repose.Version;
     }

@@ -22,10 +22,10 @@ public static class JournalApplication
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
-            var t = new FileInfo(fichier);
+            var info = new FileInfo(fichier);
             // The size check runs before appending, so each file can end slightly past OctetsMax.
             // The rename replaces the older backup, keeping at most two files.
-            if (t.Exists && t.Length > OctetsMax)
+            if (info.Exists && info.Length > OctetsMax)
                 File.Move(fichier, Path.Combine(Path.GetDirectoryName(fichier)!, NomFichierPrecedent), overwrite: true);
             File.AppendAllText(fichier, Entree(origine, erreur, version, maintenant ?? DateTimeOffset.UtcNow));
             // The path is returned so Message can point to it; null makes Message say the detail

@@ -94,9 +94,9 @@ public static class JournalPc
         }
 
         // Les réglages du plugin.
-        Ajouter("plugin/reglages.txt", Path.Combine(dossierPlugin, "reglages.txt"));
+        Ajouter("plugin/reglages.txt", Path.Combine(dossierPlugin, PresetsReglages.Fichier));
         // Le fichier d'installation du plugin.
-        Ajouter("plugin/installation.json", Path.Combine(dossierPlugin, "installation.json"));
+        Ajouter("plugin/installation.json", Path.Combine(dossierPlugin, Installation.NomManifeste));
         return pieces;
     }
 

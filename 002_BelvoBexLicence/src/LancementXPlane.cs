@@ -73,14 +73,14 @@ public static class LancementXPlane
             }, false);
         }
     
-        string x = Path.Combine(xplane, Plateforme.ExecutableXPlane);
+        string executable = Path.Combine(xplane, Plateforme.ExecutableXPlane);
         // Tested before the launcher so that the admin instruction replaces any install-state
         // warning. On Mac the flag is ignored.
         if (xplaneEnAdministrateur && !mac) // le réglage « en administrateur » ne concerne que Windows
         {
             // X-Plane réglé en administrateur : Windows refuse de le démarrer depuis BelvoBex.
             // On passe par le lanceur s'il est là, sinon par X-Plane directement, et on le dit.
-            return new(FaconLancement.Administrateur, new(lanceur ?? x) { UseShellExecute = false, WorkingDirectory = xplane }, administrateur, false);
+            return new(FaconLancement.Administrateur, new(lanceur ?? executable) { UseShellExecute = false, WorkingDirectory = xplane }, administrateur, false);
         }
     
         // The last argument becomes SansLaCouche. A Steam-less install with an absent record is
@@ -95,9 +95,9 @@ public static class LancementXPlane
     
         // Sans lanceur, X-Plane démarre directement : sur Mac par le système, ailleurs depuis son
         // dossier. Hors Mac, on prévient que la pluie et les nuages éclairés manqueront.
-        ProcessStartInfo startInfo = mac ? new(x) { UseShellExecute = true, } : new(x) { UseShellExecute = false, WorkingDirectory = xplane };
+        ProcessStartInfo commande = mac ? new(executable) { UseShellExecute = true, } : new(executable) { UseShellExecute = false, WorkingDirectory = xplane };
         // On Mac, no warning about a missing launcher, because LanceurIci never finds one there.
-        return new(FaconLancement.XPlaneSeul, startInfo, fiche switch
+        return new(FaconLancement.XPlaneSeul, commande, fiche switch
         {
             EtatFiche.Illisible => illisible,
             EtatFiche.Absente => sansPlugin,

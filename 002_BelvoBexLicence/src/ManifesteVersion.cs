@@ -174,9 +174,9 @@ public sealed record ManifesteVersion
             // InvalidOperationException, and a JSON null FormatException. All three end as null
             // below.
             string Texte(string e) => r.GetProperty(e).GetString() ?? throw new FormatException(e);
-            var produit = r.GetProperty("v").GetInt32();
+            var format = r.GetProperty("v").GetInt32();
             // Any other format number or product is refused without an exception.
-            if (produit != 1 || Texte("produit") != Produit) return null;
+            if (format != 1 || Texte("produit") != Produit) return null;
             var version = Texte("version");
             var canal = Texte("canal");
             // A date without an offset is read as UTC.

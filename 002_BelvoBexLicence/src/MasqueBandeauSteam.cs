@@ -6,12 +6,12 @@ using System.Linq;
 namespace BelvoBex.Licence;
 
 /// <summary>
-/// Les avions masqués du bandeau Steam.
+/// Les X-Plane pour lesquels le bandeau Steam est masqué.
 /// Un fichier par ordinateur, comme la licence : c'est une préférence de
 /// celui qui pilote. Une liste vide ou absente = rien masqué, jamais une
 /// erreur (un réglage lisible ne doit pas bloquer le logiciel). Les chemins
 /// sont absolus ET normalisés, et comparés sans la casse sous Windows —
-/// "F:\Avions\747" et "f:\avions\747\" sont le même avion.
+/// "F:\X-Plane 12" et "f:\x-plane 12\" sont le même X-Plane.
 /// </summary>
 public static class MasqueBandeauSteam
 {
@@ -24,7 +24,7 @@ public static class MasqueBandeauSteam
 
     /// <summary>
     /// GetFullPath resolves a relative path against the current directory. Trimming the trailing
-    /// separator makes "747\" and "747" one key. An invalid path throws here; only Lire catches
+    /// separator makes "X-Plane 12\" and "X-Plane 12" one key. An invalid path throws here; only Lire catches
     /// that.
     /// </summary>
     private static string Cle(string xplane) =>
@@ -59,7 +59,7 @@ public static class MasqueBandeauSteam
     public static bool Masquer(string xplane, string? fichier = null)
     {
         var masques = Lire(fichier);
-        // When Add returns false the aircraft is already hidden: nothing is written and true is
+        // When Add returns false the X-Plane is already hidden: nothing is written and true is
         // returned. Otherwise the result is whether the write succeeded.
         return !masques.Add(Cle(xplane)) || Ecrire(masques, fichier ?? Fichier);
     }
@@ -67,7 +67,7 @@ public static class MasqueBandeauSteam
     public static bool Retablir(string xplane, string? fichier = null)
     {
         var masques = Lire(fichier);
-        // An aircraft that was not hidden gives true without touching the file.
+        // An X-Plane that was not hidden gives true without touching the file.
         return !masques.Remove(Cle(xplane)) || Ecrire(masques, fichier ?? Fichier);
     }
 

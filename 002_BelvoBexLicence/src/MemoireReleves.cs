@@ -70,7 +70,7 @@ public sealed class MemoireReleves
     /// </summary>
     public string? Connu(string nom, int id, DateTime? depart) =>
         lus.TryGetValue((nom, id), out var memoire) &&
-        (depart is not { } maintenant || memoire.Depart is not { } precedent || maintenant == precedent)
+        (depart is not { } departLu || memoire.Depart is not { } departRetenu || departLu == departRetenu)
             ? memoire.Chemin
             : null;
 

@@ -40,10 +40,10 @@ public static class MisesAJour
     {
         var stable = await DuCanal(http, clePubliqueVersionsPem, "stable", ct);
         if (!essai) return stable;
-        var alpha = await DuCanal(http, clePubliqueVersionsPem, "essai", ct);
+        var manifesteEssai = await DuCanal(http, clePubliqueVersionsPem, "essai", ct);
         // The trial answer counts only if its signed manifest says "essai". A stable manifest
         // served on that channel is ignored.
-        return LaPlusRecente(stable, alpha?.Canal == "essai" ? alpha : null);
+        return LaPlusRecente(stable, manifesteEssai?.Canal == "essai" ? manifesteEssai : null);
     }
 
     /// <summary>Le gagnant : la plus récente, l'égalité à la stable.</summary>

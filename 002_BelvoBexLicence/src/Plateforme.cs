@@ -171,12 +171,12 @@ namespace BelvoBex.Licence
         /// qu'il efface à sa guise — est refusé.
         /// </para>
         /// </summary>
-        public static string? EmplacementApplication(string? processus, bool mac)
+        public static string? EmplacementApplication(string? executable, bool mac)
         {
-            if (string.IsNullOrEmpty(processus)) return null;
+            if (string.IsNullOrEmpty(executable)) return null;
             // Outside the Mac, the executable path is kept as is.
-            if (!mac) return processus;
-            string source = processus;
+            if (!mac) return executable;
+            string source = executable;
             // Three levels up, e.g. /Applications/BelvoBex.app/Contents/MacOS/BelvoBex
             // gives /Applications/BelvoBex.app.
             for (int remontees = 0; remontees < 3 && source is not null; remontees++)

@@ -74,8 +74,7 @@ public static class PlusieursXPlane
 	{
 		// An unreadable path stays null unless the image name is the launcher's. In that case the
 		// launcher name stands in as the path, and both Illisible and EstLanceur recognise it.
-		var c = p.Chemin ?? (p.Nom == LanceurIllisible ? LanceurIllisible : null);
-		return c;
+		return p.Chemin ?? (p.Nom == LanceurIllisible ? LanceurIllisible : null);
 	}
 
 	/// <summary>Le chemin ne se lit pas, ou n'est que le nom du lanceur.</summary>

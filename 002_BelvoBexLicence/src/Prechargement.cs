@@ -14,8 +14,8 @@ public static class Prechargement
 	{
 		// Keyed on the simple name, so two versions of one assembly are walked once.
 		var lus = new HashSet<string>(StringComparer.Ordinal);
-		var a_parcourir = new Queue<System.Reflection.Assembly>(AppDomain.CurrentDomain.GetAssemblies());
-		while (a_parcourir.TryDequeue(out var assemblage))
+		var aParcourir = new Queue<System.Reflection.Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+		while (aParcourir.TryDequeue(out var assemblage))
 		{
 			if (assemblage.IsDynamic) continue; // Reflection.Emit / AssemblyBuilder : pas parcourable
 			string? nom = assemblage.GetName().Name;
@@ -25,7 +25,7 @@ public static class Prechargement
 			foreach (var reference in assemblage.GetReferencedAssemblies())
 			{
 				if (reference.Name is null || lus.Contains(reference.Name)) continue;
-				try { a_parcourir.Enqueue(System.Reflection.Assembly.Load(reference)); }
+				try { aParcourir.Enqueue(System.Reflection.Assembly.Load(reference)); }
 				catch (Exception e) when (e is FileNotFoundException or FileLoadException or BadImageFormatException)
 				{
 					// Référence manquante ou illisible : on passe.

@@ -212,8 +212,8 @@ public static class PresetsReglages
     /// </summary>
     public static PresetVerifie? Verifier(string? contenu, out string raison, out int ligne)
     {
-        var lignes = VerifierCleValeur(contenu, EnTete, OctetsMax, LignesMax, out raison, out ligne);
-        return lignes is null ? null : new PresetVerifie(lignes);
+        var paires = VerifierCleValeur(contenu, EnTete, OctetsMax, LignesMax, out raison, out ligne);
+        return paires is null ? null : new PresetVerifie(paires);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public static class PresetsReglages
         {
             // The folder name is accurate only to the second. Two installs in the same second
             // share a folder, and the second copy overwrites the first.
-            dossierCopie = Path.Combine(dossier, "sauvegardes",
+            dossierCopie = Path.Combine(dossier, SauvegardeReglages.DossierCopies,
                 PrefixeCopie + maintenantUtc.ToLocalTime().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
             Directory.CreateDirectory(dossierCopie);
             File.Copy(fichier, Path.Combine(dossierCopie, PresetsReglages.Fichier), true);

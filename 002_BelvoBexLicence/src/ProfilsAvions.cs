@@ -235,8 +235,8 @@ public static class ProfilsAvions
         {
             // The folder is named by local time to the second. Two installs in the same second
             // share it, and the copy is overwritten.
-            sauvegarde = Path.Combine(dossier, "sauvegardes",
-                "avant-bibliotheque-" + maintenantUtc.ToLocalTime().ToString("yyyyMMdd-HHmmss",
+            sauvegarde = Path.Combine(dossier, SauvegardeReglages.DossierCopies,
+                BibliothequeFeux.PrefixeCopie + maintenantUtc.ToLocalTime().ToString("yyyyMMdd-HHmmss",
                     System.Globalization.CultureInfo.InvariantCulture));
             Directory.CreateDirectory(sauvegarde);
             File.Copy(cheminFichier, Path.Combine(sauvegarde, Fichier), true);

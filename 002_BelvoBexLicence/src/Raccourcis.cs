@@ -124,10 +124,10 @@ public static class Raccourcis
     {
         EmplacementsRaccourcis e = emplacements ?? EmplacementsRaccourcis.DeWindows();
         HashSet<string> trouves = new(StringComparer.OrdinalIgnoreCase);
-        dynamic raccourci;
+        dynamic shell;
         try
         {
-            raccourci = Shell();
+            shell = Shell();
         }
         catch (Exception)
         {
@@ -139,7 +139,7 @@ public static class Raccourcis
             string? cible;
             try
             {
-                cible = (string?)raccourci.CreateShortcut(lnk).TargetPath;
+                cible = (string?)shell.CreateShortcut(lnk).TargetPath;
             }
             catch (Exception)
             {
@@ -179,10 +179,10 @@ public static class Raccourcis
         }
 
         EmplacementsRaccourcis e = emplacements ?? EmplacementsRaccourcis.DeWindows();
-        dynamic raccourci;
+        dynamic shell;
         try
         {
-            raccourci = Shell();
+            shell = Shell();
         }
         catch (Exception)
         {
@@ -195,7 +195,7 @@ public static class Raccourcis
             string? cible;
             try
             {
-                cible = (string?)raccourci.CreateShortcut(lnk).TargetPath;
+                cible = (string?)shell.CreateShortcut(lnk).TargetPath;
             }
             catch (Exception)
             {
@@ -235,49 +235,49 @@ public static class Raccourcis
     public static int Reprendre(string xplane, EmplacementsRaccourcis? emplacements = null, bool premiereInstallation = false)
     {
         EmplacementsRaccourcis e = emplacements ?? EmplacementsRaccourcis.DeWindows();
-        string? c = Lanceur(xplane);
-        if (c is null)
+        string? lanceur = Lanceur(xplane);
+        if (lanceur is null)
         {
             return 0;                               // BelvoBex n'est pas encore installé : rien vers quoi pointer
         }
 
-        string x = Path.Combine(xplane, "X-Plane.exe");
+        string exe = Path.Combine(xplane, "X-Plane.exe");
         // Unlike the scans above, a missing WSH throws to the caller here.
-        dynamic raccourci = Shell();
+        dynamic shell = Shell();
         List<string> fiche = LireFiche(e);
 
         // L'identité de barre est reposée sur les raccourcis à chaque nouvelle version du lanceur.
-        string identité = "identite|" + File.GetLastWriteTimeUtc(c).Ticks;
+        string identité = "identite|" + File.GetLastWriteTimeUtc(lanceur).Ticks;
         // The identity is keyed on the launcher's write time, so a new launcher build triggers
         // --set-appid again on every shortcut.
         bool barreÀRefaire = !fiche.Contains(identité);
         int rendus = 0;
-        List<string> cassés = new();
-        bool cassésExterieurs = false;              // un autre lanceur de BelvoBex existe déjà
+        List<string> nosRaccourcis = new();
+        bool autreLanceur = false;              // un autre lanceur de BelvoBex existe déjà
         foreach (string lnk in Liens(e))
         {
             dynamic lien;
             string? cible;
             try
             {
-                lien = raccourci.CreateShortcut(lnk);
+                lien = shell.CreateShortcut(lnk);
                 cible = (string?)lien.TargetPath;
             }
             catch (Exception)
             {
                 continue;                                   // fichier verrouillé ou rompu : passons au suivant
             }
-            // Our own named shortcuts are checked first, so they land in cassés even when they
-            // already aim at the current launcher; the last branch below counts those.
+            // Our own named shortcuts are checked first, so they land in nosRaccourcis even when
+            // they already aim at the current launcher; the last branch below counts those.
             if (EstLaNotre(lnk, cible!))
             {
-                cassés.Add(lnk);
+                nosRaccourcis.Add(lnk);
             }
-            else if (Meme(cible, c))
+            else if (Meme(cible, lanceur))
             {
                 if (barreÀRefaire)
                 {
-                    IdentiteBarre(c, lnk);
+                    IdentiteBarre(lanceur, lnk);
                 }
                 // Only shortcuts listed in the backup list lose their run-as-administrator flag.
                 if (DeLaFiche(fiche, lnk))           // hors de notre fiche, le licencié a pu le poser à la main
@@ -295,9 +295,9 @@ public static class Raccourcis
             }
             else if (EstUnLanceur(cible) && File.Exists(cible))
             {
-                cassésExterieurs = true;
+                autreLanceur = true;
             }
-            else if (Meme(cible, x))
+            else if (Meme(cible, exe))
             {
                 try
                 {
@@ -313,18 +313,18 @@ public static class Raccourcis
                     }
                     string s = Path.Combine(e.Sauvegarde, $"{n:000}.lnk");
                     File.Copy(lnk, s, overwrite: true);
-                    lien.TargetPath = c;
+                    lien.TargetPath = lanceur;
                     lien.WorkingDirectory = xplane;
                     // sans icône propre, le raccourci prend celle de X-Plane.exe
                     string? icone = (string?)lien.IconLocation;
                     // An IconLocation like ",0" has an index but no file, so it counts as missing.
                     if (string.IsNullOrWhiteSpace(icone) || icone.StartsWith(",", StringComparison.Ordinal))
                     {
-                        lien.IconLocation = x + ",0";
+                        lien.IconLocation = exe + ",0";
                     }
                     lien.Save();
                     fiche.Add("repris|" + lnk + "|" + s);
-                    IdentiteBarre(c, lnk);
+                    IdentiteBarre(lanceur, lnk);
                     Administrateur.RetirerDrapeauRunAs(lnk);
                     rendus++;
                 }
@@ -341,7 +341,7 @@ public static class Raccourcis
         if (rendus > 0)
         {
             // d'autres raccourcis sont déjà rendus : nos raccourcis en trop sont supprimés
-            foreach (string l in cassés)
+            foreach (string l in nosRaccourcis)
             {
                 try
                 {
@@ -352,10 +352,10 @@ public static class Raccourcis
                 }
             }
         }
-        else if (cassés.Count == 0)
+        else if (nosRaccourcis.Count == 0)
         {
             // Aucun raccourci : on en crée sur le Bureau et dans Programmes, sauf si un autre lanceur est déjà en place.
-            foreach (string dossier in cassésExterieurs ? Array.Empty<string>() : new[] { e.Bureau, e.Programmes })
+            foreach (string dossier in autreLanceur ? Array.Empty<string>() : new[] { e.Bureau, e.Programmes })
             {
                 if (string.IsNullOrEmpty(dossier) || !Directory.Exists(dossier))
                 {
@@ -363,40 +363,40 @@ public static class Raccourcis
                 }
 
                 string lnk = Path.Combine(dossier, Nom);
-                dynamic lien = raccourci.CreateShortcut(lnk);
-                lien.TargetPath = c;
+                dynamic lien = shell.CreateShortcut(lnk);
+                lien.TargetPath = lanceur;
                 lien.WorkingDirectory = xplane;
-                lien.IconLocation = x + ",0";
+                lien.IconLocation = exe + ",0";
                 lien.Description = Textes.T("X-Plane 12 avec BelvoBex (Rain FX et nuages éclairés)");
                 lien.Save();
                 fiche.Add("cree|" + lnk);
-                IdentiteBarre(c, lnk);
+                IdentiteBarre(lanceur, lnk);
                 rendus++;
             }
         }
         else
         {
             // Il ne reste que nos raccourcis : ceux qui visent un lanceur disparu sont repointés.
-            foreach (string lnk in cassés)
+            foreach (string lnk in nosRaccourcis)
             {
-                dynamic lien = raccourci.CreateShortcut(lnk);
+                dynamic lien = shell.CreateShortcut(lnk);
                 string? cible = (string?)lien.TargetPath;
-                if (Meme(cible, c))
+                if (Meme(cible, lanceur))
                 {
                     if (barreÀRefaire)
                     {
-                        IdentiteBarre(c, lnk);
+                        IdentiteBarre(lanceur, lnk);
                     }
                     Administrateur.RetirerDrapeauRunAs(lnk);
                     rendus++;
                 }
-                else if (!File.Exists(cible) || premiereInstallation && !cassésExterieurs)
+                else if (!File.Exists(cible) || premiereInstallation && !autreLanceur)
                 {
                     try
                     {
-                        lien.TargetPath = c;
+                        lien.TargetPath = lanceur;
                         lien.WorkingDirectory = xplane;
-                        lien.IconLocation = x + ",0";
+                        lien.IconLocation = exe + ",0";
                         lien.Save();
                         // Keeps the list free of duplicate "cree" lines. The write below also
                         // applies Distinct.
@@ -404,7 +404,7 @@ public static class Raccourcis
                         {
                             fiche.Add("cree|" + lnk);
                         }
-                        IdentiteBarre(c, lnk);
+                        IdentiteBarre(lanceur, lnk);
                         Administrateur.RetirerDrapeauRunAs(lnk);
                         rendus++;
                     }
@@ -443,17 +443,17 @@ public static class Raccourcis
         EmplacementsRaccourcis e = emplacements ?? EmplacementsRaccourcis.DeWindows();
         // Uses the expected launcher path, not Lanceur, so shortcuts still match after the
         // launcher file has been deleted.
-        string c = CheminLanceur(xplane);
-        string x = Path.Combine(xplane, "X-Plane.exe");
-        dynamic raccourci = Shell();
+        string lanceur = CheminLanceur(xplane);
+        string exe = Path.Combine(xplane, "X-Plane.exe");
+        dynamic shell = Shell();
 
         int rendus = 0;
         List<string> fiche = LireFiche(e);
-        List<string> aRedevenir = new();
+        List<string> gardees = new();
         foreach (string l in fiche)
         {
             string[] morceaux = l.Split('|');
-            bool colle = false;
+            bool garder = false;
             try
             {
                 // Split always yields at least one piece, so morceaux[0] exists. Lines whose file
@@ -462,7 +462,7 @@ public static class Raccourcis
                 {
                     // A backup is restored only if it still aims at this X-Plane.exe. Otherwise
                     // its line is kept.
-                    if (Meme((string?)raccourci.CreateShortcut(morceaux[2]).TargetPath, x))
+                    if (Meme((string?)shell.CreateShortcut(morceaux[2]).TargetPath, exe))
                     {
                         File.Copy(morceaux[2], morceaux[1], overwrite: true);
                         File.Delete(morceaux[2]);
@@ -470,41 +470,41 @@ public static class Raccourcis
                     }
                     else
                     {
-                        colle = true;                // la copie ne vise plus X-Plane : on la garde
+                        garder = true;                // la copie ne vise plus X-Plane : on la garde
                     }
                 }
                 else if (morceaux[0] == "cree" && morceaux.Length == 2 && File.Exists(morceaux[1]))
                 {
-                    if (Meme((string?)raccourci.CreateShortcut(morceaux[1]).TargetPath, c))
+                    if (Meme((string?)shell.CreateShortcut(morceaux[1]).TargetPath, lanceur))
                     {
                         File.Delete(morceaux[1]);
                         rendus++;
                     }
                     else
                     {
-                        colle = true;
+                        garder = true;
                     }
                 }
                 else if (morceaux[0] == "identite")
                 {
-                    colle = true;
+                    garder = true;
                 }
             }
             catch (UnauthorizedAccessException)
             {
                 // A refused access keeps the line so a later uninstall can retry it.
-                colle = true;
+                garder = true;
             }
-            if (colle)
+            if (garder)
             {
-                aRedevenir.Add(l);
+                gardees.Add(l);
             }
         }
 
         // nos raccourcis qui visent encore le lanceur, même absents de la fiche
         foreach (string l in Liens(e).Where(l => Path.GetFileName(l).Equals(Nom, StringComparison.OrdinalIgnoreCase)).ToList())
         {
-            if (File.Exists(l) && Meme((string?)raccourci.CreateShortcut(l).TargetPath, c))
+            if (File.Exists(l) && Meme((string?)shell.CreateShortcut(l).TargetPath, lanceur))
             {
                 File.Delete(l);
                 rendus++;
@@ -513,16 +513,16 @@ public static class Raccourcis
 
         // With no "repris" or "cree" line left, the whole backup folder goes, including the
         // identity line.
-        if (!aRedevenir.Any(l => l.StartsWith("repris|", StringComparison.Ordinal) || l.StartsWith("cree|", StringComparison.Ordinal)))
+        if (!gardees.Any(l => l.StartsWith("repris|", StringComparison.Ordinal) || l.StartsWith("cree|", StringComparison.Ordinal)))
         {
             if (Directory.Exists(e.Sauvegarde))
             {
                 Directory.Delete(e.Sauvegarde, recursive: true);
             }
         }
-        else if (aRedevenir.Count != fiche.Count)
+        else if (gardees.Count != fiche.Count)
         {
-            File.WriteAllLines(Path.Combine(e.Sauvegarde, Fiche), aRedevenir);
+            File.WriteAllLines(Path.Combine(e.Sauvegarde, Fiche), gardees);
         }
 
         return rendus;

@@ -105,12 +105,12 @@ public static class SauvegardeReglages
     /// </summary>
     /// <param name="textes">Les contenus des fichiers de placement de feux.</param>
     /// <returns>
-    ///     <c>Feux</c> : les chemins distincts, sans tenir compte de la casse.
+    ///     <c>Avions</c> : les chemins distincts, sans tenir compte de la casse.
     ///     <c>Lignes</c> : le nombre de lignes qui commencent par un chemin.
     /// </returns>
-    public static (int Feux, int Lignes) Compter(IEnumerable<string> textes)
+    public static (int Avions, int Lignes) Compter(IEnumerable<string> textes)
     {
-        HashSet<string> fichiers = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> chemins = new(StringComparer.OrdinalIgnoreCase);
         int              lignes  = 0;
         foreach (string texte in textes) {
             // Each line keeps its '\r', but only after the closing quote, so neither count
@@ -122,11 +122,11 @@ public static class SauvegardeReglages
                     continue;
                 }
                 lignes++;
-                fichiers.Add(chemin);
+                chemins.Add(chemin);
             }
         }
-        // Two lines naming "C:/XP/a.acf" and "c:/xp/A.ACF" give Feux 1 and Lignes 2.
-        return (fichiers.Count, lignes);
+        // Two lines naming "C:/XP/a.acf" and "c:/xp/A.ACF" give Avions 1 and Lignes 2.
+        return (chemins.Count, lignes);
     }
 
     /// <summary>
@@ -136,20 +136,20 @@ public static class SauvegardeReglages
     ///     </para>
     /// </summary>
     /// <param name="dossierPlugin">Le dossier du plugin ; peut ne pas exister.</param>
-    /// <returns><c>Reglages</c> s'il y a les réglages généraux ou les avions ; <c>Feux</c> comme <see cref="Compter" />.</returns>
-    public static (bool Reglages, int Feux) EtatActuel(string dossierPlugin)
+    /// <returns><c>Reglages</c> s'il y a les réglages généraux ou les avions ; <c>Avions</c> comme <see cref="Compter" />.</returns>
+    public static (bool Reglages, int Avions) EtatActuel(string dossierPlugin)
     {
         // This is lazy: the placement files are read only when Compter enumerates them.
         IEnumerable<string> placements =
             FichiersPlacements.Select(f => Path.Combine(dossierPlugin, f))
                               .Where(File.Exists)
                               .Select(File.ReadAllText);
-        string profils = Path.Combine(dossierPlugin, FichiersAvecChemins[2]);
+        string profils = Path.Combine(dossierPlugin, FichierProfils);
         // && binds tighter than ||. The result is true when reglages.txt exists, or when
         // profils_avions.txt holds at least one line starting with a quoted path.
         return (File.Exists(Path.Combine(dossierPlugin, Fichiers[0]))
              || File.Exists(profils) && Compter([File.ReadAllText(profils)]).Lignes > 0,
-                Compter(placements).Feux);
+                Compter(placements).Avions);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ public static class SauvegardeReglages
     public static ContenuSauvegarde Lire(Stream entree)
     {
         return Ouvrir(entree)
-            .Item1;
+            .Contenu;
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ public static class SauvegardeReglages
     {
         List<string> bouts = [];
         // Either the general settings or the saved aircraft count as "settings" in this sentence.
-        if (c.Fiche.Fichiers.Any(f => f.Nom == Fichiers[0] || f.Nom == FichiersAvecChemins[2])) {
+        if (c.Fiche.Fichiers.Any(f => f.Nom == Fichiers[0] || f.Nom == FichierProfils)) {
             bouts.Add(Textes.T("tes réglages"));
         }
         if (c.Avions > 0) {
@@ -377,35 +377,35 @@ public static class SauvegardeReglages
         if (string.Equals(ancien, nouveau, StringComparison.Ordinal) || ancien.Length == 0) {
             return texte;
         }
-        StringBuilder brut = new(texte.Length);
+        StringBuilder resultat = new(texte.Length);
         string[]      lignes = texte.Split('\n');
         for (int i = 0; i < lignes.Length; i++) {
             string ligne = lignes[i];
             int    indent = ligne.Length - ligne.TrimStart(' ', '\t')
                                                .Length;
-            (string chemin, int fin)? notes;
-            notes = LireChemin(ligne[indent..]);
+            (string chemin, int fin)? lu;
+            lu = LireChemin(ligne[indent..]);
             // The "/" after the old root stops a sibling folder from matching. With old root
             // "C:/XP", the path "C:/XP2/a.acf" is left alone. The match ignores case, but the rest
             // of the path keeps its own case.
-            if (notes is var (c, f) && c.StartsWith(ancien + "/", StringComparison.OrdinalIgnoreCase)) {
+            if (lu is var (c, f) && c.StartsWith(ancien + "/", StringComparison.OrdinalIgnoreCase)) {
                 // The indentation and everything after the closing quote are copied unchanged, so
                 // only the quoted path differs. With old root "C:/XP" and new root "D:/Sim", the
                 // line `  "C:/XP/Aircraft/a.acf" 1 2` becomes `  "D:/Sim/Aircraft/a.acf" 1 2`.
-                brut.Append(ligne, 0, indent)
+                resultat.Append(ligne, 0, indent)
                     .Append(Citer(nouveau + c[ancien.Length..]))
                     .Append(ligne, indent + f, ligne.Length - indent - f);
                 reecrits++;
             } else {
-                brut.Append(ligne);
+                resultat.Append(ligne);
             }
             // '\n' is put back only between pieces, so a final newline and any '\r' at a line end
             // survive the rewrite.
             if (i < lignes.Length - 1) {
-                brut.Append('\n');
+                resultat.Append('\n');
             }
         }
-        return brut.ToString();
+        return resultat.ToString();
     }
 
     /// <summary>
@@ -449,9 +449,9 @@ public static class SauvegardeReglages
     ///     Lit le zip et en retire les fichiers des réglages, en les prenant par leur nom.
     /// </summary>
     /// <param name="entree">Le flux du zip.</param>
-    /// <returns>La fiche et les fichiers, contrôlés.</returns>
+    /// <returns>Le contenu et les fichiers, contrôlés.</returns>
     /// <exception cref="InvalidDataException">Pas de fiche de ce format, ou un fichier qui ne correspond pas à sa fiche.</exception>
-    private static (ContenuSauvegarde Fiche, Dictionary<string, byte[]> Fichiers) Ouvrir(Stream entree)
+    private static (ContenuSauvegarde Contenu, Dictionary<string, byte[]> Fichiers) Ouvrir(Stream entree)
     {
         ZipArchive zip;
         try {
@@ -466,12 +466,12 @@ public static class SauvegardeReglages
             // sheet.
             Dictionary<string, ZipArchiveEntry> entrees = zip.Entries.ToDictionary(e => e.FullName,
                     StringComparer.Ordinal);
-            if (!entrees.TryGetValue(NomFiche, out ZipArchiveEntry? enteteFiche)) {
+            if (!entrees.TryGetValue(NomFiche, out ZipArchiveEntry? entreeFiche)) {
                 throw Refus();
             }
             FicheSauvegarde? fiche;
             try {
-                fiche = JsonSerializer.Deserialize<FicheSauvegarde>(LireEntree(enteteFiche));
+                fiche = JsonSerializer.Deserialize<FicheSauvegarde>(LireEntree(entreeFiche));
             } catch (JsonException) {
                 throw Refus();
             }
@@ -509,10 +509,10 @@ public static class SauvegardeReglages
                 // Only names from Fichiers are accepted, so every file restored later is one of
                 // those four plain names inside the plugin folder.
                 if (!Fichiers.Contains(f.Nom, StringComparer.Ordinal)
-                 || !entrees.TryGetValue(f.Nom, out ZipArchiveEntry? entree2)) {
+                 || !entrees.TryGetValue(f.Nom, out ZipArchiveEntry? entreeFichier)) {
                     throw Refus();
                 }
-                byte[] octets = LireEntree(entree2);
+                byte[] octets = LireEntree(entreeFichier);
                 // Size and hash are checked here, inside Ouvrir, which Restaurer calls before it
                 // writes anything. A damaged file therefore leaves the install untouched. The hash
                 // comparison ignores case because Sha256 writes lowercase and the sheet might not.
@@ -524,14 +524,14 @@ public static class SauvegardeReglages
                 }
                 fichiers[f.Nom] = octets;
             }
-            (int Feux, int Lignes) piste = Compter(fichiers.Where(p => FichiersPlacements.Contains(
+            (int Avions, int Lignes) compte = Compter(fichiers.Where(p => FichiersPlacements.Contains(
                 p.Key,
                 StringComparer.Ordinal))
                 .Select(
                     p => Encoding.UTF8
                                  .GetString(p.Value)));
             // Only the two placement files feed the counts; profils_avions.txt is not counted.
-            return (new ContenuSauvegarde(fiche, piste.Feux, piste.Lignes), fichiers);
+            return (new ContenuSauvegarde(fiche, compte.Avions, compte.Lignes), fichiers);
         }
     }
 
@@ -568,7 +568,7 @@ public static class SauvegardeReglages
     ///     Le chemin, et l'indice du premier caractère d'après les guillemets fermants, ou
     ///     <c>null</c> s'il n'y en a pas ou s'il est vide.
     /// </returns>
-    private static (string Chemin, int FinDe)? LireChemin(string ligne)
+    private static (string Chemin, int Suite)? LireChemin(string ligne)
     {
         if (ligne.Length == 0 || ligne[0] != '"') {
             return null;

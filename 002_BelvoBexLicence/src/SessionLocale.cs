@@ -112,11 +112,10 @@ public sealed class SessionLocale
         }
         string    texte = Encoding.UTF8.GetString(brut);
         int       ligne = texte.IndexOf('\n');
-        (string Email, string? JetonRenouvellement)? vide = default;
         // Both the email (ligne > 0) and the token (ligne < Length - 1) must be non-empty. "e\nt"
         // gives ("e", "t"); "e\n" and "\nt" give null.
         return ligne > 0 && ligne < texte.Length - 1
                    ? (texte[..ligne], texte[(ligne + 1)..])
-                   : vide;
+                   : null;
     }
 }

@@ -83,13 +83,13 @@ public static class Steam
         }
 
         // Les bibliothèques de Steam : le dossier d'origine et celles de libraryfolders.vdf.
-        var dossiersSteam = new List<string> { dossierSteam };
+        var bibliotheques = new List<string> { dossierSteam };
         try
         {
-            var bibliotheques = Path.Combine(dossierSteam, "steamapps", "libraryfolders.vdf");
-            if (File.Exists(bibliotheques))
+            var fichierBibliotheques = Path.Combine(dossierSteam, "steamapps", "libraryfolders.vdf");
+            if (File.Exists(fichierBibliotheques))
             {
-                var noeud = NoeudVdf.Lire(File.ReadAllText(bibliotheques)).BlocExistant("libraryfolders");
+                var noeud = NoeudVdf.Lire(File.ReadAllText(fichierBibliotheques)).BlocExistant("libraryfolders");
                 if (noeud is not null)
                 {
                     // Only block entries describe libraries; plain key/value entries in
@@ -98,7 +98,7 @@ public static class Steam
                     {
                         if (entree.Bloc?.Valeur("path") is { Length: > 0 } chemin)
                         {
-                            dossiersSteam.Add(chemin);
+                            bibliotheques.Add(chemin);
                         }
                     }
                 }
@@ -110,12 +110,12 @@ public static class Steam
         }
 
         // Les installations d'X-Plane que Steam connaît dans CETTE bibliothèque…
-        foreach (var dossier in dossiersSteam.Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var dossier in bibliotheques.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             try
             {
                 // … lues dans les manifestes que Steam a écrits LUI-MÊME.
-                var manifeste = Path.Combine(dossier, "steamapps", "appmanifest_2014780.acf");
+                var manifeste = Path.Combine(dossier, "steamapps", $"appmanifest_{AppXPlane12}.acf");
                 if (!File.Exists(manifeste))
                 {
                     continue;
@@ -276,9 +276,9 @@ public static class Steam
         // The first %command% is swapped for our option, keeping the user's text around it: "A=1
         // %command% -x" gives "A=1 "L" %command% -x". Without %command%, "-x" becomes ""L"
         // %command% -x".
-        var fin = réglages.IndexOf("%command%", StringComparison.OrdinalIgnoreCase);
-        return fin >= 0
-            ? réglages[..fin] + option + réglages[(fin + "%command%".Length)..]
+        var position = réglages.IndexOf("%command%", StringComparison.OrdinalIgnoreCase);
+        return position >= 0
+            ? réglages[..position] + option + réglages[(position + "%command%".Length)..]
             : option + " " + réglages; // Une option sans %command% reste une option de démarrage (Vulkan…)
     }
 

@@ -186,10 +186,10 @@ public static class SuiviPlugin
             var ecarte = VersionEcartee(xplane);
             // A skip is overridden only when quandMeme holds exactly the skipped version for this
             // X-Plane.
-            var mepSurProposee = quandMeme != null && quandMeme.TryGetValue(xplane, out var prop) && prop == ecarte;
+            var ecartContourne = quandMeme != null && quandMeme.TryGetValue(xplane, out var prop) && prop == ecarte;
             // A skip older than version is ignored: skipping 2.1 does not hold back 2.3. With
             // version 2.3, skip 2.4 and quandMeme[x] = "2.4", the state is EnRetard, not Ecartee.
-            var etatFiche = ecarte != null && !PlusieursXPlane.PlusAncienne(ecarte, version) && !mepSurProposee
+            var etatFiche = ecarte != null && !PlusieursXPlane.PlusAncienne(ecarte, version) && !ecartContourne
                 ? EtatSuivi.Ecartee
                 : tourne(xplane) ? EtatSuivi.EnRetardOuvert : EtatSuivi.EnRetard;
             return new SuiviXPlane(xplane, fiche.Version, etatFiche, null);
@@ -200,8 +200,8 @@ public static class SuiviPlugin
 
         // The file is compared only when an expected hash is given. The comparison ignores case,
         // and a missing file counts as different.
-        var empreinte = empreinteAttendue != null && !string.Equals(EmpreintePosee(xplane), empreinteAttendue, StringComparison.OrdinalIgnoreCase);
-        return new SuiviXPlane(xplane, fiche.Version, empreinte ? EtatSuivi.FichierDifferent : EtatSuivi.AJour, null);
+        var fichierDifferent = empreinteAttendue != null && !string.Equals(EmpreintePosee(xplane), empreinteAttendue, StringComparison.OrdinalIgnoreCase);
+        return new SuiviXPlane(xplane, fiche.Version, fichierDifferent ? EtatSuivi.FichierDifferent : EtatSuivi.AJour, null);
     }
 
     /// <summary>Les installations montrées, dans l'ordre donné, les doublons une fois — par chemin, sans tenir compte de la casse.</summary>

@@ -99,9 +99,9 @@ public static class Textes
         // Without the embedded resource, the table is empty and every text stays French.
         using var flux = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("textes.tsv");
         if (flux == null) return table;
-        using var lu = new StreamReader(flux);
+        using var lecteur = new StreamReader(flux);
         string? ligne;
-        while ((ligne = lu.ReadLine()) != null)
+        while ((ligne = lecteur.ReadLine()) != null)
         {
             // Blank lines and lines starting with # are skipped.
             if (ligne.Length == 0 || ligne[0] == '#') continue;
