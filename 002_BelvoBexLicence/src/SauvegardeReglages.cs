@@ -11,6 +11,12 @@ using System.Text.Json.Serialization;
 
 namespace BelvoBex.Licence;
 
+/// <summary>Ce qu'a laissé une restauration, pour pouvoir l'annoncer et le défaire.</summary>
+/// <param name="Fichiers">Les fichiers qui viennent du zip.</param>
+/// <param name="CopieAvant">Le dossier où les versions d'avant ont été gardées, s'il y en avait.</param>
+/// <param name="CheminsReecrits">Les chemins qu'il a fallu rebaser pour ce dossier.</param>
+public sealed record ResultatRestauration(List<string> Fichiers, string? CopieAvant, int CheminsReecrits);
+
 /// <summary>
 ///     La sauvegarde et la restauration des réglages, en un fichier <c>.zip</c>.
 ///     <para>
@@ -25,16 +31,6 @@ namespace BelvoBex.Licence;
 ///         Les chemins écrits dans ces fichiers ne valent que pour le X-Plane où ils ont été notés.
 ///         Ils sont donc rebasés à l'import quand le dossier est un autre.
 ///     </para>
-/// </summary>
-
-/// <summary>Ce qu'a laissé une restauration, pour pouvoir l'annoncer et le défaire.</summary>
-/// <param name="Fichiers">Les fichiers qui viennent du zip.</param>
-/// <param name="CopieAvant">Le dossier où les versions d'avant ont été gardées, s'il y en avait.</param>
-/// <param name="CheminsReecrits">Les chemins qu'il a fallu rebaser pour ce dossier.</param>
-public sealed record ResultatRestauration(List<string> Fichiers, string? CopieAvant, int CheminsReecrits);
-
-/// <summary>
-///     La sauvegarde des réglages, en un fichier, et sa restauration.
 /// </summary>
 public static class SauvegardeReglages
 {
